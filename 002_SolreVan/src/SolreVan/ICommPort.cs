@@ -43,6 +43,13 @@ namespace SolreVan
 		public double latitude;
 	};
 
+	/// <summary>
+	/// A port's settings; callers cast it to the concrete settings class of the port.
+	/// </summary>
+	public interface ICommSettings
+	{
+	}
+
 	public interface ICommPort
 	{
 		event TOnRxDataDelegate		OnRxDataEvent;

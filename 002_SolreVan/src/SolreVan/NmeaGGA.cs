@@ -98,7 +98,7 @@ namespace SolreVan
         /// <summary>
         /// Constructor with decodeExceptions option
         /// </summary>
-        public NmeaGGA(DecodeExceptionsOption decodeExceptionsOption) : base(decodeExceptionsOption) { Init(); }
+        public NmeaGGA(DecodeExceptionsOption decodeExceptionsOption) : base(decodeExceptionsOption) { }
         
         #endregion
 

@@ -74,7 +74,7 @@ namespace SolreVan
 					// Splitting on '*' as well makes the checksum hex digits the last field.
 					fields = data.Split(delimiters);
 					numberOfFields = fields.Length;
-					if (VerifyChecksum())
+					if (VerifyChecksum() || !checksumDetected)
 					{
 						if (checksumDetected)
 						{

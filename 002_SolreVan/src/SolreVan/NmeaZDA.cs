@@ -61,7 +61,6 @@ namespace SolreVan
 
 		public NmeaZDA(DecodeExceptionsOption decodeExceptionsOption):base(decodeExceptionsOption)
 		{
-			Init();
 		}
 
 		protected override void Init()

@@ -167,7 +167,7 @@ namespace SolreVan
       // 8.7, below 20, so the poll runs at 20 ms; at 19200 it is about 52, floored plus one to 53,
       // then capped at 50.
       temp = 1.0/FCommSettings.baudRate * 10.0 * 1000.0 * 100.0 ;
-      FTimerInterval = Convert.ToInt32(temp >= 20.0 ? Math.Floor(temp+1) : 20.0) ;
+      FTimerInterval = Convert.ToInt32(temp >= 20.0 ? System.Math.Floor(temp+1) : 20.0) ;
       FTimerInterval = FTimerInterval > 50 ? 50 : FTimerInterval;
                             // a sharper timer if we know that Com port bit timing gives us < 20 ms.
       FReadTimer.Change(FTimerInterval,FTimerInterval); // In ms.
