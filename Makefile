@@ -3,8 +3,11 @@ export MONO_IOMAP := all
 XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
 .PHONY: build test
-build:
+build: stubs/coredll/libcoredll.so
 	dotnet build All.slnx -v q -nologo
+
+stubs/coredll/libcoredll.so: stubs/coredll/coredll.c
+	gcc -shared -fPIC -O2 -Wall -o $@ $<
 
 test: build
 	xvfb-run -a mono $(XUNIT) tests/*/bin/Debug/net48/*.Tests.dll -parallel none -noshadow

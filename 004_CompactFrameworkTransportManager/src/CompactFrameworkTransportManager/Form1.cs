@@ -399,7 +399,7 @@ namespace CompactFrameworkTransportManager
 					// This goes out before the queues exist, since CreateQueues runs only in
 					// Form1_Load; SendMessage returns early on a null queue, so the field computer
 					// gets nothing at this point.
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 				}
 
 				if (null == GlobalInfo.settings.PollTime)
@@ -589,24 +589,24 @@ namespace CompactFrameworkTransportManager
 
 				switch (incomingMessage.MessageNumber)
 				{
-					case MessageQueueCustomMessage.WM_TEST_TM:
+					case GlobalInfo.WM_TEST_TM:
 						dispStr = String.Format("Received Message {0}: {1}", incomingMessage.MessageNumber, incomingMessage.Message);
 						addToTextBox(dispStr);
 						break;
-					case MessageQueueCustomMessage.WM_ETHERNET_IN_USE_FCA_TM:
+					case GlobalInfo.WM_ETHERNET_USED_FCA_TM:
 						dispStr = String.Format("Message from Field Computer Console {0}: Ethernet in use", incomingMessage.MessageNumber);
 						addToTextBox(dispStr);
 						// While ethernetFree is false, btnConnect_Click refuses to dial the VPN.
 						Form1.ethernetFree = false;
 
 						break;
-					case MessageQueueCustomMessage.WM_ETHERNET_FREE_FCA_TM:
+					case GlobalInfo.WM_ETHERNET_FREE_FCA_TM:
 						dispStr = String.Format("Message from Field Computer Console {0}: Ethernet free", incomingMessage.MessageNumber);
 						addToTextBox(dispStr);
 						Form1.ethernetFree = true;
 
 						break;
-					case MessageQueueCustomMessage.WM_UPLOAD_DOWNLOAD_TM_FCA:
+					case GlobalInfo.WM_TRANSFER_NOW_FCA_TM:
 						dispStr = String.Format("Message from Field Computer Console {0}: Transfer Files Now", incomingMessage.MessageNumber);
                         addToTextBox(dispStr);
 
@@ -639,7 +639,7 @@ namespace CompactFrameworkTransportManager
 						}
 						break;
 
-					case MessageQueueCustomMessage.WM_REGISTER_FCA_TM:
+					case GlobalInfo.WM_REGISTER_NOW_FCA_TM:
 						dispStr = String.Format("Message from Field Computer Console {0}: Register Field Computer Now", incomingMessage.MessageNumber);
                         addToTextBox(dispStr);
 						btnConnect_Click(null, null);
@@ -655,13 +655,13 @@ namespace CompactFrameworkTransportManager
                         addToTextBox(dispStr);
 						break;
 
-					case MessageQueueCustomMessage.WM_REGISTER_STATUS_FCA_TM:
+					case GlobalInfo.WM_REG_STATUS_FCA_TM:
 						dispStr = String.Format("Message from Field Computer Console {0}: Registration Status Request", incomingMessage.MessageNumber);
                         addToTextBox(dispStr);
 						CheckRegistration();				
 						break;
  
-					case MessageQueueCustomMessage.WM_STATUS_SHUTDOWN_FCA_ALL:
+					case GlobalInfo.WM_STATUS_SHUTDOWN_FCA_ALL:
 						addToTextBox("Message Rcvd: WM_STATUS_SHUTDOWN_FCA_ALL");
 						this.pollTelteToServerTimer.Enabled = false;
 
@@ -783,7 +783,7 @@ namespace CompactFrameworkTransportManager
 						Log.MessageLine("VPN Login: " + GlobalInfo.VPNLogin);
  						myClient.StoreConfigXML();
 						Log.MessageLine("Sending Message: WM_REGISTER_COMPLETE_TM_FCA");
-  						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_REGISTER_COMPLETE_TM_FCA, "");
+  						SendMessage(fieldComputer, GlobalInfo.WM_REGISTER_COMPLETE_TM_FCA, "");
 					}
 					else
 					{
@@ -797,14 +797,14 @@ namespace CompactFrameworkTransportManager
                         Log.MessageLine(Form1.registrationID);
 						myClient.StoreConfigXML();
 						Log.MessageLine("Sending Message: WM_REGISTER_FAILED_TM_FCA");
-						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_REGISTER_FAILED_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_REGISTER_FAILED_TM_FCA, "");
 					}
 				}
 				else
 				{
 					addToTextBox("Registration, could not reach server.");
 					Log.MessageLine("Sending Message: WM_REGISTER_FAILED_TM_FCA");
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_REGISTER_FAILED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_REGISTER_FAILED_TM_FCA, "");
 				}
 						
 				// The settings are reloaded so the in-memory copy matches what was just stored.
@@ -819,7 +819,7 @@ namespace CompactFrameworkTransportManager
 				{
 					addToTextBox("Message to Field Computer: have registration info...");
 					Log.MessageLine("Sending Message: WM_MACHINE_IS_REGISTERED_TM_FCA");
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 				}
 				else
 				{
@@ -832,7 +832,7 @@ namespace CompactFrameworkTransportManager
 				uint returnStatus = 0;
 				Log.MessageLine("Entered btnConnect_Click()");
 				Log.MessageLine("Sending Message: 0xAAAA");
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_TEST_TM, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_TEST_TM, "");
 
 				// The VPN is dialled only when it is down and the field computer has not claimed
 				// the ethernet port. Otherwise no VPN message is sent when ethernet is busy.
@@ -849,13 +849,13 @@ namespace CompactFrameworkTransportManager
 					{
 						addToTextBox("VPN connected");
 						Log.MessageLine("Sending Message: WM_VPN_CONNECTED_TM_FCA");
-						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_VPN_CONNECTED_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_VPN_CONNECTED_TM_FCA, "");
 					}
 					else
 					{
 						addToTextBox("VPN failed to connect");
 						Log.MessageLine("Sending Message: WM_VPN_FAIL_TO_CONNECT_TM_FCA");
-						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");
 					}
 				}
 				else if (false == Form1.ethernetFree)
@@ -868,7 +868,7 @@ namespace CompactFrameworkTransportManager
 				{
 					addToTextBox("VPN is already connected");
 					Log.MessageLine("Sending Message: WM_VPN_CONNECTED_TM_FCA");
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_VPN_CONNECTED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_VPN_CONNECTED_TM_FCA, "");
 				}
 				Log.MessageLine("Exit btnConnect_Click()");
 			}
@@ -881,14 +881,14 @@ namespace CompactFrameworkTransportManager
 					Thread.Sleep(500);
 					addToTextBox("VPN disconnected");
 					Log.MessageLine("Sending Message: WM_VPN_DISCONNECTED_TM_FCA");
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_VPN_DISCONNECTED_TM_FCA, "");	
+					SendMessage(fieldComputer, GlobalInfo.WM_VPN_DISCONNECTED_TM_FCA, "");	
 				}
 				else
 				{
 					addToTextBox("VPN is already disconnected");
 					// WM_VPN_DISCONNECTED_TM_FCA is sent in both branches, so the field computer
 					// always hears the VPN is down.
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_VPN_DISCONNECTED_TM_FCA, "");
+					SendMessage(fieldComputer, GlobalInfo.WM_VPN_DISCONNECTED_TM_FCA, "");
 				}
 			} // end btnDisconnect_Click
 
@@ -990,11 +990,11 @@ namespace CompactFrameworkTransportManager
 						{
 							if (this.myClient.Upload())
 							{
-								SendMessage(fieldComputer, MessageQueueCustomMessage.WM_UPLOAD_COMPLETE_TM_FCA, "");
+								SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_COMPLETED_TM_FCA, "");
 							}
 							else
 							{
-								SendMessage(fieldComputer, MessageQueueCustomMessage.WM_UPLOAD_FAILED_TM_FCA, "");
+								SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 							}
 
 							myClient.StoreConfigXML();
@@ -1011,7 +1011,7 @@ namespace CompactFrameworkTransportManager
 						catch (Exception ex)
 						{
 							Log.LogException("btnUpload_Click()", ex);
-							SendMessage(fieldComputer, MessageQueueCustomMessage.WM_UPLOAD_FAILED_TM_FCA, "");
+							SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 						}
 					}
 					else
@@ -1019,14 +1019,14 @@ namespace CompactFrameworkTransportManager
                         Log.MessageLine("No files to upload");
 						// An empty outbox is reported as a completed upload, so the field computer
 						// always gets an upload result.
-						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_UPLOAD_COMPLETE_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_COMPLETED_TM_FCA, "");
 						return;
 					}
 				}
 				else
 				{
                     Log.MessageLine("Uploading...Failed\r\nVPN is not connected");
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_UPLOAD_FAILED_TM_FCA, "");	
+					SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");	
 				}
 			}
 
@@ -1043,14 +1043,14 @@ namespace CompactFrameworkTransportManager
 						if (this.myClient.Download() == false)
 						{
 							Log.MessageLine("Downloading...Failed");
-							SendMessage(fieldComputer, MessageQueueCustomMessage.WM_DOWNLOAD_FAILED_TM_FCA, "");
+							SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 							return;
 						}
 					}
 					catch (Exception ex)
 					{
 						Log.LogException("btnDownload_Click()", ex);
-						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_DOWNLOAD_FAILED_TM_FCA, "");
+						SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 						return;
 					}
 
@@ -1115,8 +1115,8 @@ namespace CompactFrameworkTransportManager
 						// The inbox is moved before the package manager and field computer are
 						// told, so they see the files in their final place.
 						this.myMailbox.MoveInbox();
-                        SendMessage("PackageManager", MessageQueueCustomMessage.WM_DOWNLOAD_COMPLETE_PM, "");   
-						SendMessage(fieldComputer, MessageQueueCustomMessage.WM_RECEIVE_INBOX_TM_FCA, "");
+                        SendMessage("PackageManager", GlobalInfo.WM_RECEIVE_INBOX_TM_PM, "");   
+						SendMessage(fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
                         Log.MessageLine("Downloading...Done");
 					}
 					else
@@ -1127,7 +1127,7 @@ namespace CompactFrameworkTransportManager
 				else
 				{
 					Log.MessageLine("Downloading...Failed\r\nVPN is not connected");
-					SendMessage(fieldComputer, MessageQueueCustomMessage.WM_DOWNLOAD_FAILED_TM_FCA, "");	
+					SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");	
 				}
 			}
 		#endregion
@@ -1137,7 +1137,7 @@ namespace CompactFrameworkTransportManager
 			{
 				Log.MessageLine("Enter btnSendMsg_Click()");
 				Log.MessageLine("Sending Message: WM_RECEIVE_INBOX_TM_FCA");
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_RECEIVE_INBOX_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
 				Log.MessageLine("Exit btnSendMsg_Click()");
 			}
 
@@ -1145,18 +1145,18 @@ namespace CompactFrameworkTransportManager
 			{
 				Log.MessageLine("Enter btnMSGFCA_Click()");
 				Log.MessageLine("Sending Message: WM_TRANSFER_COMPLETE_TM_FCA");
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_TRANSFER_COMPLETE_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_TRANSFER_COMPLETE_TM_FCA, "");
 				Log.MessageLine("ExitbtnMSGFCA_Click()");
 			}
 
 			private void btnMsgToEpro_Click(object sender, System.EventArgs e)
 			{
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_TEST_TM, "Test Custom Message");
+				SendMessage(fieldComputer, GlobalInfo.WM_TEST_TM, "Test Custom Message");
 			}
 
 			private void btnIsRegistered_Click(object sender, System.EventArgs e)
 			{
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_MACHINE_IS_REGISTERED_TM_FCA, "");
 			}
 		#endregion
 
@@ -1356,19 +1356,19 @@ namespace CompactFrameworkTransportManager
 			private void button2_Click(object sender, System.EventArgs e)
 			{
 				Log.MessageLine("Sending Message: WM_VPN_FAIL_TO_CONNECT_TM_FCA");
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");	
+				SendMessage(fieldComputer, GlobalInfo.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");	
 			}
 
 			private void button3_Click(object sender, System.EventArgs e)
 			{
 				Log.MessageLine("Sending Message: WM_UPLOAD_FAILED_TM_FCA");
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_UPLOAD_FAILED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 			}
 
 			private void button4_Click(object sender, System.EventArgs e)
 			{
 				Log.MessageLine("Sending Message: WM_DOWNLOAD_FAILED_TM_FCA");
-				SendMessage(fieldComputer, MessageQueueCustomMessage.WM_DOWNLOAD_FAILED_TM_FCA, "");
+				SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");
 			}
 
             private delegate void SetAutoCallback();

@@ -198,7 +198,7 @@ namespace CompactFrameworkTransportManager
             FileInfo[] Files = DirInfo.GetFiles();
             foreach (FileInfo myFile in Files)
             {
-                if (platID == (int)GalviVia.PLATFORM_TYPES.Trimble)
+                if (platID == (int)GalviVia.GlobalInfo.PLATFORMID.ENVIZIO_PRO)
                 {
                     if (myFile.FullName.IndexOf("features.ini") != -1)
                     {
@@ -206,7 +206,7 @@ namespace CompactFrameworkTransportManager
                         File.Delete(myFile.FullName);
                     }
                 }
-                else if (platID == (int)GalviVia.PLATFORM_TYPES.Juniper)
+                else if (platID == (int)GalviVia.GlobalInfo.PLATFORMID.CRUIZER)
                 {
                     if (myFile.FullName.IndexOf("features.ini") != -1)
                     {
@@ -214,7 +214,7 @@ namespace CompactFrameworkTransportManager
                         File.Delete(myFile.FullName);
                     }
                 }
-                else if (platID == (int)GalviVia.PLATFORM_TYPES.PC)
+                else if (platID == (int)GalviVia.GlobalInfo.PLATFORMID.VIPER_PRO)
                 {
                     File.Copy(myFile.FullName, @"C:\ePro\WorkOrders\rxMaps\" + myFile.Name.ToString(), true);
                     File.Delete(myFile.FullName);

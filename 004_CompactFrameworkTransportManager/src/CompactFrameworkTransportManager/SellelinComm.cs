@@ -32,7 +32,7 @@ namespace CompactFrameworkTransportManager
     private String _aBase;
     public SellelinHTTP()
     {
-      _aBase = WirelessDNS.siteList[(int)WirelessDNS.SITE.LOCAL].address;
+      _aBase = WirelessDNS.siteList[(int)WirelessDNS.siteIndex.WIRELESS_FILE_TRANSFER].address;
     }
     ~SellelinHTTP() { }
     public String Base()

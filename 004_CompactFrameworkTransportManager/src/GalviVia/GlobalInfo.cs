@@ -94,6 +94,11 @@ namespace GalviVia
         public static string xmlFileTransferHistoryPath = "";
 
         // <summary>
+        // Test message to the field computer and the package manager
+        // </summary>
+        public const uint WM_TEST_TM = 0xAAAAu;
+
+        // <summary>
         // These Messages are to Start the Ethernet Connection on Transfer Start
         // 0 is FREE STACK, 1 is ACTIVE
         // These Messages are sent from File Transfer App
