@@ -45,6 +45,20 @@ namespace Tests
 			return path;
 		}
 
+		/// <summary>
+		/// Puts a program where Mono starts a device path without the shell: at the device path,
+		/// and at that literal name (backslashes and all) in the working directory.
+		/// </summary>
+		public void Program(string devicePath, string file)
+		{
+			File.Copy(file, devicePath, true);
+			string literal = Environment.CurrentDirectory + "/" + devicePath, copy = literal.Replace("\\", "_");
+			File.Copy(file, copy, true);
+			rename(copy, literal);
+			chmod(literal, 0x1ED);
+			made.Add(literal);
+		}
+
 		/// <summary>A Cruizer's hard disk: miniZ with miniz.exe and miniz.ini, Wireless, MailBox.</summary>
 		public void HardDisk(string minizIni = "[general]\r\nscreencapture=0\r\nODO_VER_2.4.1.0017\r\n")
 		{
@@ -71,6 +85,12 @@ namespace Tests
 
 		[System.Runtime.InteropServices.DllImport("libc")]
 		static extern int unlink(string path);
+
+		[System.Runtime.InteropServices.DllImport("libc")]
+		static extern int chmod(string path, int mode);
+
+		[System.Runtime.InteropServices.DllImport("libc")]
+		static extern int rename(string from, string to);
 
 		public static int FreePort()
 		{

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using CompactFrameworkTransportManager;
 
 namespace GalviVia
@@ -86,6 +88,33 @@ namespace GalviVia
 
         public const string LOCAL_OUTBOX = "\\MailBox\\Outbox";
         public const string LOCAL_INBOX = "\\MailBox\\Inbox";
+        public const string TEMP_FOLDER = "\\MailBox\\Temp";
+
+        // The Wireless folder of the platform's mailbox root (settings.xml, PackageUtility.exe)
+        public static string WIRELESS_FOLDER { get { return MailboxRoot[GetPlatformID()] + "\\Wireless"; } }
+
+        // The field computer's folder (rxMaps, recommendations)
+        public static string DATA_FOLDER { get { return PlatformDir[GetPlatformID()]; } }
+
+        // The package manager's inbox run: busy while it runs, and its count of AGX packages
+        public static bool busy = false;
+        public static int agxPackageCount = 0;
+
+        [DllImport("coredll.dll")]
+        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+        [DllImport("coredll.dll", CharSet = CharSet.Unicode)]
+        private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes);
+
+        public static bool ShowWindowInvk(IntPtr hWnd, int nCmdShow)
+        {
+            return ShowWindow(hWnd, nCmdShow);
+        }
+
+        public static bool GetDiskFreeSpaceExInvk(string directoryName, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes)
+        {
+            return GetDiskFreeSpaceEx(directoryName, out freeBytesAvailable, out totalBytes, out totalFreeBytes);
+        }
         public const string WP_TRANSPORT_MANAGER = "TransportManager";
         public const string WP_PACKAGE_MANAGER = "PackageManager";
         public const string WP_REGISTRATION_MANAGER = "RegistrationManager";
