@@ -1,7 +1,10 @@
 // STAND-IN: a serial device behind SolreVan's ICommPort. This machine has no COMn ports, so a
 // run or test talks to this device instead. Like the real port it raises what it receives on
 // the Windows Forms thread (from a Forms timer), so the caller must pump messages.
-// As an NMEA unit it answers "$PSLIQ,RID" with a $PSLIR,RID line built from its settings.
+// As an NMEA unit it answers "$PSLIQ,RID" with a $PSLIR,RID line built from its settings. As a
+// TortaDex target it answers "[Ok]" to each Intel HEX record it receives, as a ':' line or in
+// Base64, and keeps the image. As a Luminary serial bootloader it acks the sync bytes, ping,
+// download and data packets, answers get-status, and keeps the data.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -30,6 +33,16 @@ namespace Stubs
 		/// <summary>Everything sent to the device, one entry a send.</summary>
 		public readonly List<string> Sent = new List<string>();
 		public readonly List<byte[]> SentData = new List<byte[]>();
+
+		/// <summary>The TortaDex target's image: byte by address.</summary>
+		public readonly SortedDictionary<uint, byte> Image = new SortedDictionary<uint, byte>();
+		/// <summary>How many hex records go unanswered, as if the reply were lost.</summary>
+		public int DropRecords;
+		/// <summary>The Luminary bootloader's flash: the data bytes of each packet, in order.</summary>
+		public readonly List<byte> Flash = new List<byte>();
+		public bool NakData;
+		public byte LuminaryStatus = 0x40;
+		private uint FUpperAddress;
 
 		private TCommSettings FSettings = new TCommSettings();
 		private bool FOpen;
@@ -85,6 +98,7 @@ namespace Stubs
 		{
 			SentData.Add(data);
 			if (OnTxDataEvent != null) OnTxDataEvent(this, data);
+			if (Hears()) Bootload(data);
 		}
 
 		public ICommSettings Settings
@@ -114,6 +128,91 @@ namespace Stubs
 				int sum = 0;
 				foreach (char c in body) sum ^= c;
 				Receive("$" + body + "*" + sum.ToString("X2"));
+				return;
+			}
+			byte[] record = HexRecord(line);
+			if (record == null) return;
+			if (DropRecords > 0)
+			{
+				DropRecords--;
+				return;
+			}
+			if (record[3] == 0)
+			{
+				for (int i = 0; i < record[0]; i++)
+					Image[(FUpperAddress << 16) + (uint)(record[1] << 8) + record[2] + (uint)i] = record[4 + i];
+			}
+			else if (record[3] == 4)
+			{
+				FUpperAddress = (uint)(record[4] << 8) + record[5];
+			}
+			Receive("[Ok]");
+		}
+
+		/// <summary>The bytes of an Intel HEX record (':' line or Base64) with a right checksum, else null.</summary>
+		private static byte[] HexRecord(string line)
+		{
+			byte[] bytes;
+			try
+			{
+				if (line.StartsWith(":"))
+				{
+					bytes = new byte[(line.Length - 1) / 2];
+					for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(line.Substring(1 + 2 * i, 2), 16);
+				}
+				else
+				{
+					bytes = Convert.FromBase64String(line);
+				}
+			}
+			catch (FormatException)
+			{
+				return null;
+			}
+			byte sum = 0;
+			foreach (byte b in bytes) sum += b;
+			return bytes.Length >= 5 && bytes.Length == bytes[0] + 5 && sum == 0 ? bytes : null;
+		}
+
+		private const byte ACK = 0xCC, NAK = 0x33;
+
+		/// <summary>A packet to the Luminary bootloader: size, checksum, command, data.</summary>
+		private void Bootload(byte[] p)
+		{
+			if (p.Length >= 2 && p[0] == 0x55 && p[1] == 0x55)
+			{
+				Receive(new byte[] { ACK });
+				return;
+			}
+			if (p.Length < 3 || p[0] != p.Length) return;
+			byte sum = 0;
+			for (int i = 2; i < p.Length; i++) sum += p[i];
+			if (sum != p[1])
+			{
+				Receive(new byte[] { NAK });
+				return;
+			}
+			switch (p[2])
+			{
+				case 0x20:
+				case 0x21:
+					Receive(new byte[] { ACK });
+					break;
+				case 0x23:
+					Receive(new byte[] { ACK, 3, LuminaryStatus, LuminaryStatus });
+					break;
+				case 0x24:
+					if (NakData)
+					{
+						Receive(new byte[] { NAK });
+						break;
+					}
+					for (int i = 3; i < p.Length; i++) Flash.Add(p[i]);
+					Receive(new byte[] { ACK });
+					break;
+				default:
+					Receive(new byte[] { NAK });
+					break;
 			}
 		}
 

@@ -10,6 +10,21 @@ namespace TortaDex
         public static bool silentMode = false;
         public static TScriptEngine FScriptEngine;
 
+        /// <summary>
+        /// Runs the script, pumping the message loop that the loaders' timers need, until it ends.
+        /// </summary>
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            new AlberelDownLoaderMain(args);
+            while (FSuccess == 255)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(1);
+            }
+            return FSuccess;
+        }
+
         public AlberelDownLoaderMain(string[] args)
         {
             // Skips args[0] only when it looks like an executable path, so the tool works whether
@@ -19,7 +34,7 @@ namespace TortaDex
             string LocalPath = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
             // The script path is always taken relative to the assembly's directory, even when
             // given as an argument.
-            LocalPath = LocalPath.Substring(0, (LocalPath.LastIndexOf("\\")));
+            LocalPath = LocalPath.Substring(0, (LocalPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)));
             string DefaultScriptFile = LocalPath + "\\DownloadScript.txt";
             // set up defaults
             int baud = 3;

@@ -99,6 +99,7 @@ namespace TortaDex
       } ;
 
       FHexUtils = new THexUtils();
+      FHexUtils.ApplicationBase = ApplicationBase;
 
       FInputReader = new StreamReader(FInputStream);
       FInputStream.Seek(0,SeekOrigin.Begin);
