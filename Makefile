@@ -3,10 +3,13 @@ export MONO_IOMAP := all
 XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
 .PHONY: build test
-build: stubs/coredll/libcoredll.so
+build: stubs/coredll/libcoredll.so stubs/coredll/libRavenCan.so
 	dotnet build All.slnx -v q -nologo
 
 stubs/coredll/libcoredll.so: stubs/coredll/coredll.c
+	gcc -shared -fPIC -O2 -Wall -o $@ $<
+
+stubs/coredll/libRavenCan.so: stubs/coredll/ravencan.c
 	gcc -shared -fPIC -O2 -Wall -o $@ $<
 
 test: build

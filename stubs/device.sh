@@ -36,7 +36,7 @@ hard_disk() {
   mkdev "/Hard Disk" "/hard disk"
   mkdev "/Hard Disk/miniZ" "/Hard Disk/miniz"
   echo "stand-in field application" > "/Hard Disk/miniZ/miniz.exe"
-  printf '[general]\r\nscreencapture=0\r\nODO_VER_=2.4.1.0017\r\n' > "/Hard Disk/miniZ/miniz.ini"
+  printf 'general.exeVersion=2.4.1\r\ngeneral.hwVersion=CZ-4\r\ngeneral.screencapture=0\r\nODO_VER_2.4.1.0017\r\n' > "/Hard Disk/miniZ/miniz.ini"
   mkdir -p "/Hard Disk/Wireless" "/Hard Disk/MailBox/Inbox" "/Hard Disk/MailBox/Outbox"
   mkdir -p "/Hard Disk/miniZ/rxMaps"
   mkdev "/MailBox"
@@ -79,6 +79,27 @@ packagemanager)
   install -m 755 "$here/stubs/PackageUtility/bin/Debug/net48/PackageUtility.exe" "$pu"
   made+=("$PWD/$pu")
   x mono PackageManager.exe
+  ;;
+installmfctng)
+  hard_disk
+  launched=stubs/Launched/bin/Debug/net48/Launched.exe
+  cp $launched "/Hard Disk/miniZ/miniZ.exe"
+  cp $launched "/Hard Disk/miniZ/Inifile_Editor.exe"
+  mkdev "/Windows"
+  cp $launched /Windows/explorer.exe
+  mkdev "/USB Hard Disk" "/usb hard disk"
+  mkdir -p "/USB Hard Disk/bootInstall" "/USB Hard Disk/CruizerInstall" "/USB Hard Disk/GalroniaInstall"
+  printf 'zip=1\r\npm=1\r\nimage\r\n' > "/USB Hard Disk/bootInstall/czinstaller.ini"
+  printf 'State=0\r\n' > "/USB Hard Disk/bootInstall/image.ini"
+  cp $launched "/USB Hard Disk/CruizerInstall/installer.exe"
+  printf 'copy "miniZ.exe" "\\Hard Disk\\miniZ"\r\ncopy "debug.dll" "-1"\r\n' > "/USB Hard Disk/CruizerInstall/cruizer-2.5.installer"
+  printf 'copy "Galronia.exe" "\\Hard Disk\\galronia"\r\n' > "/USB Hard Disk/GalroniaInstall/galronia-1.0.installer"
+  for b in xldr eboot nk; do head -c 700000 /dev/urandom > "/USB Hard Disk/$b.bin"; done
+  echo "field log" > "/Hard Disk/miniZ/field.log"
+  export COREDLL_NAND_DIR=$run/nand RAVENCAN_STATUS_CH0=65 RAVENCAN_STATUS_CH1=40
+  mkdir -p "$COREDLL_NAND_DIR"
+  cd 001_installmfctng/src/bin/Debug/net48
+  x mono installmfctng.exe ${2:+"$2"}
   ;;
 *)
   sed -n '2,10p' "$0"; exit 2 ;;

@@ -3,13 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace SolreVan
 {
-    public enum PortStatus
-    {
-        available = 0,
-        unavailable = 1,
-        absent = 2
-    }
-
     public class CommUtils
     {
 

@@ -32,6 +32,13 @@ namespace SolreVan
     /// <summary>
     /// Common interface for high level Raven communications
     /// </summary>
+    /// <summary>
+    /// A port's settings; callers cast it to the concrete settings class of the port.
+    /// </summary>
+    public interface ICommSettings
+    {
+    }
+
     public interface ICommPort
     {
             #region Delegates and Events

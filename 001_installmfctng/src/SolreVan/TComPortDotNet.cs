@@ -183,6 +183,8 @@ namespace SolreVan
             // PollForData is run through Invoke on this form, so received-data events are raised
             // on the form's thread rather than on the read thread.
             FAsyncForm = new Form();
+            // Forces the window handle to exist so Invoke works before the form is ever shown.
+            FAsyncForm.Handle.ToInt32();
             FAsyncForm.Visible = false;
 
         }

@@ -124,7 +124,7 @@ namespace installmfctng
                             // visible.
                             if (substr.Length > 1) {
                                 string[] argsP = new string[] {substr[1] };
-                                Form2 imageForm = new Form2(argsP);
+                                ImageUpdate imageForm = new ImageUpdate(argsP);
                                 imageForm.ShowDialog();
                                 imageForm = null;
                             }
@@ -313,7 +313,7 @@ namespace installmfctng
         {
             // The image dialog opens only when the image file is on the USB drive.
             if(File.Exists(imageSource)) {
-                Form2 imageLoadForm = new Form2(null);
+                ImageUpdate imageLoadForm = new ImageUpdate(null);
                 imageLoadForm.ShowDialog();
                 imageLoadForm = null;
             } else {

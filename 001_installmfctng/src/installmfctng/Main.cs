@@ -142,6 +142,7 @@ namespace installmfctng
             this.installers.Size = new System.Drawing.Size(555, 37);
             this.installers.TabIndex = 2;
             this.installers.SelectedIndexChanged += new System.EventHandler(this.installers_SelectedIndexChanged);
+            this.installers.GotFocus += new System.EventHandler(this.installers_gotFocus);
             // 
             // run_shell_button
             // 
@@ -271,6 +272,7 @@ namespace installmfctng
             this.processMang_btn.Name = "processMang_btn";
             this.processMang_btn.Size = new System.Drawing.Size(64, 64);
             this.processMang_btn.SizeMode = System.Windows.Forms.PictureBoxSizeMode.CenterImage;
+            this.processMang_btn.Click += new System.EventHandler(this.LoadProcessManager);
             // 
             // canControl
             // 
@@ -884,6 +886,7 @@ namespace installmfctng
                     // Over-write the miniz ini file with the temp copy
                     File.Delete(hard_disk_dir + @"miniZ\miniz.ini");
                     File.Move(hard_disk_dir + @"miniZ\temp.ini", hard_disk_dir + @"miniZ\miniz.ini");
+                    sCapEnabled = !sCapEnabled;
                 }
             }
 
