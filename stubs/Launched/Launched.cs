@@ -4,7 +4,6 @@
 // also keeps a copy of the temp.installer beside it, as temp.installer.ran.
 using System;
 using System.IO;
-using System.Reflection;
 
 namespace Stubs
 {
@@ -12,7 +11,10 @@ namespace Stubs
 	{
 		static int Main(string[] args)
 		{
-			string self = Assembly.GetEntryAssembly().Location;
+			// Its own path as it was started: a device path (backslashes, from the root) is taken as
+			// given to mono, since the runtime makes it relative to the working folder.
+			string self = Array.Find(File.ReadAllText("/proc/self/cmdline").Split('\0'),
+				a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Replace('\\', '/');
 			File.AppendAllText(self + ".started", string.Join(" ", args) + "\n");
 			string temp = Path.Combine(Path.GetDirectoryName(self), "temp.installer");
 			if (Path.GetFileName(self).Equals("installer.exe", StringComparison.OrdinalIgnoreCase) && File.Exists(temp))

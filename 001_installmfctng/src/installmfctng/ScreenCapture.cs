@@ -36,7 +36,10 @@ namespace installmfctng
                     while (File.Exists(captureFolder + "screen" + n.ToString("D4") + ".png"))
                         n++;
                     string name = captureFolder + "screen" + n.ToString("D4") + ".png";
-                    bmp.Save(name, ImageFormat.Png);
+                    using (FileStream file = File.Create(name))
+                    {
+                        bmp.Save(file, ImageFormat.Png);
+                    }
                     return name;
                 }
             }
