@@ -1,6 +1,6 @@
 # Builds every part and runs all tests under Mono (see README.md).
 export MONO_IOMAP := all
-XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+XUNIT = $(shell dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
 .PHONY: build test
 build: stubs/coredll/libcoredll.so stubs/coredll/libRavenCan.so

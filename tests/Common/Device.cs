@@ -101,6 +101,20 @@ namespace Tests
 			return port;
 		}
 
+		/// <summary>
+		/// Makes and shows a program's form, as its start does. A form that closed before has
+		/// closed the program's Log (its static logFile); a new start of the program has a new one.
+		/// </summary>
+		public static T Show<T>(Func<T> make, Type log) where T : Form
+		{
+			FieldInfo logFile = log.GetField("logFile", BindingFlags.NonPublic | BindingFlags.Static);
+			if (logFile.GetValue(null) == null) logFile.SetValue(null, Activator.CreateInstance(logFile.FieldType, true));
+			T form = make();
+			form.Show();
+			Pump.For(100);
+			return form;
+		}
+
 		/// <summary>Raises a control's Click, as a tap on it does.</summary>
 		public static void Click(Control form, string text)
 		{

@@ -38,12 +38,7 @@ namespace Tests
 		/// <summary>Starts PackageManager as EntryPoint.Main does.</summary>
 		Form1 Start()
 		{
-			FieldInfo log = typeof(LoggingFacilities.Log).GetField("logFile", BindingFlags.NonPublic | BindingFlags.Static);
-			if (log.GetValue(null) == null) log.SetValue(null, Activator.CreateInstance(log.FieldType, true));
-			form = new Form1();
-			form.Show();
-			Pump.For(100);
-			return form;
+			return form = Device.Show(new Func<Form1>(() => new Form1()), typeof(LoggingFacilities.Log));
 		}
 
 		/// <summary>A package zip in the inbox: a manifest (null: none) and the named files.</summary>

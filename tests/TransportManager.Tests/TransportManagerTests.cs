@@ -63,12 +63,7 @@ namespace Tests
 		Form1 Start()
 		{
 			typeof(SettingsXML).GetField("xml", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-			FieldInfo log = typeof(LoggingFacilities.Log).GetField("logFile", BindingFlags.NonPublic | BindingFlags.Static);
-			if (log.GetValue(null) == null) log.SetValue(null, Activator.CreateInstance(log.FieldType, true));
-			form = new Form1();
-			form.Show();
-			Pump.For(100);
-			return form;
+			return form = Device.Show(new Func<Form1>(() => new Form1()), typeof(LoggingFacilities.Log));
 		}
 
 		static List<uint> Drain(P2PMessageQueue queue)
