@@ -115,6 +115,7 @@ namespace GalviVia
         {
             return GetDiskFreeSpaceEx(directoryName, out freeBytesAvailable, out totalBytes, out totalFreeBytes);
         }
+
         public const string WP_TRANSPORT_MANAGER = "TransportManager";
         public const string WP_PACKAGE_MANAGER = "PackageManager";
         public const string WP_REGISTRATION_MANAGER = "RegistrationManager";
