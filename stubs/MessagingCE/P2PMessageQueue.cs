@@ -156,11 +156,12 @@ namespace System.MessagingCE
 			if (!Monitor.TryEnter(seen)) return;
 			try
 			{
-				foreach (string f in Messages())
+				string[] waiting = Messages();
+				foreach (string f in waiting)
 				{
 					if (seen.Add(f) && DataOnQueueChanged != null) DataOnQueueChanged(this, EventArgs.Empty);
 				}
-				seen.IntersectWith(Messages());
+				seen.IntersectWith(waiting);
 			}
 			catch (Exception)
 			{

@@ -310,7 +310,7 @@ namespace TortaDex
 
 		private void TryNextBaud()
 		{
-			while (FBaudIndex < FBaudRates.Length && FBaudRates[FBaudIndex] <= FMaxBaud)
+			if (FBaudIndex < FBaudRates.Length && FBaudRates[FBaudIndex] <= FMaxBaud)
 			{
 				FCommPort.Open(Settings.port, FBaudRates[FBaudIndex++]);
 				FCommPort.SendStringCRLF("$PSLIQ,RID");
