@@ -39,8 +39,6 @@ hard_disk() {
   printf 'general.exeVersion=2.4.1\r\ngeneral.hwVersion=CZ-4\r\ngeneral.screencapture=0\r\nODO_VER_2.4.1.0017\r\n' > "/Hard Disk/miniZ/miniz.ini"
   mkdir -p "/Hard Disk/Wireless" "/Hard Disk/MailBox/Inbox" "/Hard Disk/MailBox/Outbox"
   mkdir -p "/Hard Disk/miniZ/rxMaps"
-  mkdev "/MailBox"
-  mkdir -p /MailBox/Inbox
 }
 
 case "${1:-}" in
@@ -68,7 +66,7 @@ packagemanager)
   printf 'PackageType=VRA\r\nPackageSizeInBytes=1024\r\n' > "$pkg/manifest.txt"
   for e in shp shx dbf; do echo "field $e" > "$pkg/North_Field.$e"; done
   (cd "$pkg" && python3 -c 'import sys,zipfile; z=zipfile.ZipFile(sys.argv[1],"w"); [z.write(f) for f in sys.argv[2:]]' \
-     /MailBox/Inbox/north.zip manifest.txt North_Field.shp North_Field.shx North_Field.dbf)
+     "/Hard Disk/MailBox/Inbox/north.zip" manifest.txt North_Field.shp North_Field.shx North_Field.dbf)
   mono stubs/FieldComputer/bin/Debug/net48/FieldComputer.exe listen & pids="$!"
   echo "MESSAGINGCE_DIR=$MESSAGINGCE_DIR"
   cd 003_CompactFrameworkPackageManager/src/bin/Debug/net48

@@ -12,7 +12,7 @@ namespace Tests
 {
 	public class PackageManagerTests : IDisposable
 	{
-		const string Inbox = "/MailBox/Inbox/", RxMaps = "/Hard Disk/miniZ/rxMaps/", Recommendations = "/Hard Disk/miniZ/recommendations/";
+		const string Inbox = "/Hard Disk/MailBox/Inbox/", Temp = "/Hard Disk/MailBox/Temp", RxMaps = "/Hard Disk/miniZ/rxMaps/", Recommendations = "/Hard Disk/miniZ/recommendations/";
 		readonly Device device = new Device();
 		readonly P2PMessageQueue fieldComputer;
 		Form1 form;
@@ -21,8 +21,6 @@ namespace Tests
 		{
 			device.HardDisk();
 			device.Folder("/Hard Disk/miniZ/rxMaps");
-			device.Folder("/MailBox");
-			device.Folder("/MailBox/Inbox");
 			device.Program("\\hard disk\\Wireless\\PackageUtility.exe", Path.Combine(Path.GetDirectoryName(typeof(PackageManagerTests).Assembly.Location), "PackageUtility.exe"));
 			bool created;
 			fieldComputer = new P2PMessageQueue(true, "TmPmToFcQueue", 1024, 10, out created);
@@ -91,7 +89,7 @@ namespace Tests
 		public void StartMakesTheTempFolderTheLogAndTheQueues()
 		{
 			Start();
-			Assert.True(Directory.Exists("/MailBox/Temp"));
+			Assert.True(Directory.Exists(Temp));
 			Assert.EndsWith("PackageManager logs" + Path.DirectorySeparatorChar, LoggingFacilities.Log.LogFilePath);
 			Assert.Contains("Queues Created", LogText());
 			bool created;
@@ -133,7 +131,7 @@ namespace Tests
 			Assert.Equal(new[] { "Plan_A.rec", "South_Rec.dbf", "South_Rec.shp", "South_Rec.shx" }, Names(Recommendations));
 			Assert.Equal(1, Device.Field(null, "agxPackageCount", typeof(Form1).Assembly.GetType("GalviVia.GlobalInfo")));
 			Assert.Empty(Names(Inbox));
-			Assert.False(Directory.Exists("/MailBox/Temp"));
+			Assert.False(Directory.Exists(Temp));
 		}
 
 		[Fact]
@@ -149,7 +147,7 @@ namespace Tests
 			Assert.Empty(Names(RxMaps));
 			Assert.Empty(Names(Recommendations));
 			Assert.Empty(Names(Inbox));
-			Assert.False(Directory.Exists("/MailBox/Temp"));
+			Assert.False(Directory.Exists(Temp));
 			Assert.Contains("Error: File type is not supported, delete", LogText());
 		}
 

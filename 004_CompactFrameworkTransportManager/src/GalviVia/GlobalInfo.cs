@@ -87,8 +87,9 @@ namespace GalviVia
                                                       "none" };
 
         public const string LOCAL_OUTBOX = "\\MailBox\\Outbox";
-        public const string LOCAL_INBOX = "\\MailBox\\Inbox";
-        public const string TEMP_FOLDER = "\\MailBox\\Temp";
+        // The platform's mailbox inbox, where TransportManager downloads, and the temp folder beside it
+        public static string LOCAL_INBOX { get { return MailboxRoot[GetPlatformID()] + "\\MailBox\\Inbox"; } }
+        public static string TEMP_FOLDER { get { return MailboxRoot[GetPlatformID()] + "\\MailBox\\Temp"; } }
 
         // The Wireless folder of the platform's mailbox root (settings.xml, PackageUtility.exe)
         public static string WIRELESS_FOLDER { get { return MailboxRoot[GetPlatformID()] + "\\Wireless"; } }
