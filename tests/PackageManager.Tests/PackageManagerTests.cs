@@ -138,6 +138,9 @@ namespace Tests
 		public void PackagesThatFailTheirChecksAreNotPlaced()
 		{
 			Start();
+			Directory.Delete(Inbox);
+			Assert.Throws<DirectoryNotFoundException>(() => form.ProcessInbox());
+			Directory.CreateDirectory(Inbox);
 			Package("nomanifest.zip", null, "A.shp", "A.shx", "A.dbf");
 			Package("unknown.zip", "PackageType=FIRMWARE\r\nPackageSizeInBytes=10\r\n", "B.shp", "B.shx", "B.dbf");
 			Package("incomplete.zip", "PackageType=VRA\r\nPackageSizeInBytes=10\r\n", "C.shp", "C.dbf");
@@ -170,6 +173,26 @@ namespace Tests
 			{
 				Run("umount", "\"" + RxMaps + "\"");
 			}
+		}
+
+		[Fact]
+		public void AManifestReadsOnlyItsOwnPairsAndIsNotRewrittenOnceReplaced()
+		{
+			string manifest = Path.Combine(device.Run, "manifest.txt"), empty = Path.Combine(device.Run, "empty.txt");
+			File.WriteAllText(manifest, "PackageType=VRA\r\n");
+			File.WriteAllText(empty, "# none\r\n");
+			PeltaDex.Core.ProgramServices.KeyValueFile kvf = new PeltaDex.Core.ProgramServices.KeyValueFile(manifest);
+			Assert.False(kvf.Load(empty));
+			Assert.Equal("none", kvf.GetString("PackageType", "none"));
+			Assert.True(kvf.SaveAs(empty));
+
+			System.Threading.Thread reader = new System.Threading.Thread(() => new PeltaDex.Core.ProgramServices.KeyValueFile(manifest));
+			reader.Start();
+			reader.Join();
+			File.WriteAllText(manifest, "PackageType=AGX\r\n");
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Equal("PackageType=AGX\r\n", File.ReadAllText(manifest));
 		}
 
 		static int Run(string program, string args)

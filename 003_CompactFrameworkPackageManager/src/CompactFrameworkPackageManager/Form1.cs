@@ -284,12 +284,14 @@ namespace CompactFrameworkPackageManager
 			if (p.HasExited)
 			{
 				WriteLogFile("Check Point: exit package codec success" + "\r\n");
+				p.Dispose();
 				return Form1.ZipResponse.SUCCESS;
 			}
 			else
 			{
 				WriteLogFile("Check Point: exit package codec failed" + "\r\n");
 				p.Kill();
+				p.Dispose();
 				return Form1.ZipResponse.FAILED;
 			}
 		}
@@ -591,67 +593,73 @@ namespace CompactFrameworkPackageManager
 			if(GalviVia.GlobalInfo.busy != true)
 			{
 				GalviVia.GlobalInfo.busy = true;
-				GalviVia.GlobalInfo.agxPackageCount = 0;
-				WriteLogFile("--------Enter Process Inbox----------" + "\r\n");
-				Form1.packagejob newJob = new Form1.packagejob();
-				//delete temp dir first
-				this.DeleteTempDir();
-				
-				String[] files = System.IO.Directory.GetFiles( GalviVia.GlobalInfo.LOCAL_INBOX );
-				foreach(string fileName in files)
+				try
 				{
-					WriteLogFile("Status: processing file [" + fileName + "]" + "\r\n");
-					// The same job object is reused for every file, so each one starts from empty
-					// fields.
-					newJob.Initialize();
-					string ext = System.IO.Path.GetExtension(fileName);
-					// The match is case-sensitive, so ".ZIP" counts as unsupported.
-					if(ext == ".zip")
+					GalviVia.GlobalInfo.agxPackageCount = 0;
+					WriteLogFile("--------Enter Process Inbox----------" + "\r\n");
+					Form1.packagejob newJob = new Form1.packagejob();
+					//delete temp dir first
+					this.DeleteTempDir();
+				
+					String[] files = System.IO.Directory.GetFiles( GalviVia.GlobalInfo.LOCAL_INBOX );
+					foreach(string fileName in files)
 					{
-						WriteLogFile("Status: File type is zipped" + "\r\n");
-						if(this.UnzipPayload(fileName, ref newJob))
+						WriteLogFile("Status: processing file [" + fileName + "]" + "\r\n");
+						// The same job object is reused for every file, so each one starts from empty
+						// fields.
+						newJob.Initialize();
+						string ext = System.IO.Path.GetExtension(fileName);
+						// The match is case-sensitive, so ".ZIP" counts as unsupported.
+						if(ext == ".zip")
 						{
-							if(this.VerifyPayload(newJob))
+							WriteLogFile("Status: File type is zipped" + "\r\n");
+							if(this.UnzipPayload(fileName, ref newJob))
 							{
-								this.MovePayload(newJob);
+								if(this.VerifyPayload(newJob))
+								{
+									this.MovePayload(newJob);
+								}
+								else
+								{
+									WriteLogFile("Error: failed at verify payload" + "\r\n");
+								}
 							}
 							else
 							{
-								WriteLogFile("Error: failed at verify payload" + "\r\n");
+								WriteLogFile("Error: failed at unzip payload" + "\r\n");
 							}
 						}
 						else
 						{
-							WriteLogFile("Error: failed at unzip payload" + "\r\n");
+							WriteLogFile("Error: File type is not supported, delete" + "\r\n");
 						}
-					}
-					else
-					{
-						WriteLogFile("Error: File type is not supported, delete" + "\r\n");
-					}
 
-					//delete the file
-					WriteLogFile("Status: deleting file [" + fileName + "]" + "\r\n");
+						//delete the file
+						WriteLogFile("Status: deleting file [" + fileName + "]" + "\r\n");
 
-					try
-					{
-						// Every inbox file is deleted, whether it was processed, failed or
-						// unsupported, so a failed package is not retried.
-						System.IO.File.Delete(fileName);
-						//delete temp dir and the remaining content in it
-						this.DeleteTempDir();	
+						try
+						{
+							// Every inbox file is deleted, whether it was processed, failed or
+							// unsupported, so a failed package is not retried.
+							System.IO.File.Delete(fileName);
+							//delete temp dir and the remaining content in it
+							this.DeleteTempDir();	
+						}
+
+						catch(Exception ex)
+						{
+							WriteLogFile("Error: " + ex.Message + "\r\n");
+						}
+
+						LoggingFacilities.Log.MessageLine("");
 					}
-
-					catch(Exception ex)
-					{
-						WriteLogFile("Error: " + ex.Message + "\r\n");
-					}
-
-					LoggingFacilities.Log.MessageLine("");
-				}
 				
-				WriteLogFile("--------Exit Process Inbox----------" + "\r\n");
-				GalviVia.GlobalInfo.busy = false;
+					WriteLogFile("--------Exit Process Inbox----------" + "\r\n");
+				}
+				finally
+				{
+					GalviVia.GlobalInfo.busy = false;
+				}
 			}
 		}
 

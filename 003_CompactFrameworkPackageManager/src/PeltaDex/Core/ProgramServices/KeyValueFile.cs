@@ -14,6 +14,7 @@ namespace PeltaDex.Core.ProgramServices
         protected SortedList data;
         protected string filename;
         protected bool dataLoaded;
+        protected DateTime fileWriteTime;
 
         public KeyValueFile()
         {
@@ -28,11 +29,13 @@ namespace PeltaDex.Core.ProgramServices
 
         /// <summary>
         /// The finalizer writes the data back to the last loaded file, so reading a file with this
-        /// class also rewrites it, including any defaults the getters filled in.
+        /// class also rewrites it, including any defaults the getters filled in. A file that was
+        /// changed or deleted since it was loaded or saved here is left alone.
         /// </summary>
         ~KeyValueFile()
         {
-			Save();
+			if(filename != null && File.GetLastWriteTime(filename) == fileWriteTime)
+				Save();
         }
 
 		protected virtual void Init()
@@ -43,8 +46,9 @@ namespace PeltaDex.Core.ProgramServices
 		}
 
 		/// <summary>
-		/// Returns true only when at least one pair was read. A missing or unreadable file gives
-		/// false and no exception, but the file name is still kept for Save.
+		/// Returns true only when at least one pair was read; pairs held before are dropped. A
+		/// missing or unreadable file gives false and no exception, but the file name is still
+		/// kept for Save.
 		/// </summary>
 		public bool Load(string filename)
 		{
@@ -55,6 +59,8 @@ namespace PeltaDex.Core.ProgramServices
 			string fileLine;
 
 			this.filename = filename;
+			data.Clear();
+			fileWriteTime = File.GetLastWriteTime(filename);
 
 			try
 			{
@@ -113,8 +119,8 @@ namespace PeltaDex.Core.ProgramServices
 		}
 
         /// <summary>
-        /// Does nothing when no file name is set. Write errors are swallowed, and the result is
-        /// always false.
+        /// Does nothing when no file name is set. Write errors are swallowed; the result is true
+        /// only when every pair was written.
         /// </summary>
         public bool Save()
         {
@@ -133,6 +139,9 @@ namespace PeltaDex.Core.ProgramServices
                         valstr = (string)data[key];
                         sw.WriteLine(key+"="+valstr);
                     }
+                    sw.Close();
+                    fileWriteTime = File.GetLastWriteTime(filename);
+                    bret = true;
                 }
             }
             catch
