@@ -97,8 +97,10 @@ namespace Tests
 		public void StartReadsItsSettingsAndOpensItsQueues()
 		{
 			File.Delete(Wireless + "WirelessDNS.xml");
-			Settings("<poll-time-min>7</poll-time-min><device-id>DV00042</device-id>");
+			Settings("<poll-time-min>7</poll-time-min><registration-id /><device-id>DV00042</device-id>");
+			File.WriteAllText("/Hard Disk/miniZ/miniz.ini", "ODO_VER_1=2");
 			Start();
+			Assert.Equal("1_2", Device.Field(null, "cruizerVersion", typeof(Form1).Assembly.GetType("GalviVia.GlobalInfo")));
 			Assert.True(Form1.isRegistered);
 			Assert.Equal("DV00042", Form1.deviceID);
 			Assert.Equal(7 * 60000, Form1.pollInterval);
@@ -116,6 +118,7 @@ namespace Tests
 			Assert.Equal(1, new P2PMessageQueue(false, "PmFcToTmQueue", 1024, 10, out created).CurrentReaders);
 			Device.Click(form, "Is Registered");
 			Assert.Equal(new uint[] { 0xDA0D }, Drain(fieldComputer));
+			LoggingFacilities.Log.LogException("Start()", new Exception("no {0} here"));
 		}
 
 		[Fact]
@@ -176,6 +179,11 @@ namespace Tests
 			Assert.Equal(new uint[] { 0xAAAA }, Drain(fieldComputer));
 			Send(0xAD00);
 			Assert.True(Form1.ethernetFree);
+
+			Settings("");
+			Start();
+			Device.Click(form, "Connect");
+			Assert.Equal(new uint[] { 0xAAAA, 0xDA06 }, Drain(fieldComputer));
 		}
 
 		[Fact]
@@ -208,7 +216,7 @@ namespace Tests
 			server.Stop();
 			Device.Click(form, "Register");
 			Assert.Contains("Registration, could not reach server.", Display);
-			Assert.DoesNotContain("device-id", File.ReadAllText(Wireless + "settings.xml"));
+			Assert.Contains("<device-id>ERROR: Registration refused</device-id>", File.ReadAllText(Wireless + "settings.xml"));
 			Assert.Equal(new uint[] { 0xDA1B }, Drain(fieldComputer));
 		}
 
@@ -218,6 +226,10 @@ namespace Tests
 			string dv = Registered();
 			File.WriteAllText("/Hard Disk/MailBox/Outbox/asapplied.zip", "as applied");
 			File.WriteAllText(Path.Combine(device.Run, "server", dv, "INBOX", "field.shp"), "map");
+			File.WriteAllText(Wireless + "fileTransferHistory.xml", "<fileTransferHistory><file><name>old.zip</name><date /><fileSize>3</fileSize>"
+				+ "<fileType>As-Applied</fileType><transferDirection>upload</transferDirection></file></fileTransferHistory>");
+			foreach (string field in new[] { "txRcvHistoryFile", "fileList" })
+				typeof(Form1).Assembly.GetType("CompactFrameworkTransportManager.TransferHistoryXML").GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			Start();
 			Device.Click(form, "Local Outbox");
 			Assert.Contains("Checking for files in Outbox...\r\nasapplied.zip\r\n", Display);
@@ -230,6 +242,7 @@ namespace Tests
 			string history = File.ReadAllText(Wireless + "fileTransferHistory.xml");
 			Assert.Contains("<name>asapplied.zip</name>", history);
 			Assert.Contains("<fileType>As-Applied</fileType>", history);
+			Assert.Contains("<fileSize>3</fileSize>", history);
 			Assert.Equal(new uint[] { 0xDA0E }, Drain(fieldComputer));
 
 			server.Stop();
@@ -261,6 +274,14 @@ namespace Tests
 			Assert.DoesNotContain("README", history);
 			Assert.Equal(new uint[] { 0xDE02 }, Drain(packageManager));
 			Assert.Equal(new uint[] { 0xDA02 }, Drain(fieldComputer));
+
+			File.WriteAllText(Path.Combine(inbox, "next.zip"), "zip");
+			Directory.CreateDirectory("/Hard Disk/MailBox/Inbox/next.zip");
+			Device.Click(form, "Download");
+			Assert.True(File.Exists(Path.Combine(inbox, "next.zip")));
+			Directory.Delete(inbox, true);
+			Device.Click(form, "Download");
+			Assert.Equal(new uint[] { 0xDA10, 0xDA10 }, Drain(fieldComputer));
 
 			Settings("<device-id>DV99999</device-id>");
 			Start();

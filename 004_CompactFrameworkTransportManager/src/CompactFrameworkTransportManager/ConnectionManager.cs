@@ -103,6 +103,7 @@ namespace CompactFrameworkTransportManager
             catch (Exception e)
             {
                 Log.LogException("Connect()", e);
+                retcode = UInt32.MaxValue;
             }
 
             return retcode;

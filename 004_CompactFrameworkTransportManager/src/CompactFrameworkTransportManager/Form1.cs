@@ -643,8 +643,8 @@ namespace CompactFrameworkTransportManager
 						dispStr = String.Format("Message from Field Computer Console {0}: Register Field Computer Now", incomingMessage.MessageNumber);
                         addToTextBox(dispStr);
 						btnConnect_Click(null, null);
-						// GetRegistration first clears the stored IDs, then needs the VPN
-						// connected just before to reach the server.
+						// GetRegistration needs the VPN connected just before to reach the
+						// server; only then does it clear the stored IDs.
 						GetRegistration();
 						btnDisconnect_Click(null, null);
                         Thread.Sleep(500);
@@ -750,20 +750,19 @@ namespace CompactFrameworkTransportManager
 				Log.MessageLine("Entered GetRegistration()");
                                 
 				int platformId = GlobalInfo.GetPlatformID();
-				// The old credentials are cleared and saved before the server is contacted. If the
-				// VPN is not connected, the device is left with no DeviceID and counts as
-				// unregistered.
-				GlobalInfo.settings.DeviceID = null;
-				GlobalInfo.settings.RegistrationID = null;
-				GlobalInfo.settings.VPNCode = null;
-                Form1.registrationID = null;
-
-				GlobalInfo.VPNLogin = null;
-				GlobalInfo.VPNPassword = null;
-				myClient.StoreConfigXML();
 
 				if (this.myVPNConnection.IsConnected())
 				{
+					// The old credentials are cleared and saved once the server can be reached.
+					GlobalInfo.settings.DeviceID = null;
+					GlobalInfo.settings.RegistrationID = null;
+					GlobalInfo.settings.VPNCode = null;
+					Form1.registrationID = null;
+
+					GlobalInfo.VPNLogin = null;
+					GlobalInfo.VPNPassword = null;
+					myClient.StoreConfigXML();
+
 					addToTextBox("Getting registration information...");	
 
 					// deviceID is passed by ref, so the current value goes to the registrator and
@@ -1289,11 +1288,8 @@ namespace CompactFrameworkTransportManager
 
 							if(startVersion != (-1) )
 							{
-								// The 10 characters after "ODO_VER_" (8 characters) are taken. If
-								// fewer than 10 remain, Substring throws
-								// ArgumentOutOfRangeException, which the IOException catch does
-								// not handle.
-								var = lineToSearch.Substring((startVersion + 8), 10);
+								// Up to 10 characters after "ODO_VER_" (8 characters) are taken.
+								var = lineToSearch.Substring((startVersion + 8), Math.Min(10, lineToSearch.Length - startVersion - 8));
 							}				
 							// '=' becomes '.', then every '.' becomes '_', so both end up as
 							// underscores: "1=2.3" gives "1_2_3".

@@ -178,6 +178,7 @@ namespace CompactFrameworkTransportManager
             // every file listed at the start.
             for(int i = 0; i < finfo.Length; i++)
             {
+            	bool sent = false;
             	try
             	{
 					 // Opening the file for read/write with no sharing and closing it at once
@@ -198,6 +199,7 @@ namespace CompactFrameworkTransportManager
 					{
 						Log.MessageLine("Sending File: "+finfo[i].FullName);
 						UploadFile(name, finfo[i].FullName);
+						sent = true;
 						Log.MessageLine("Sending File: "+finfo[i].FullName+" complete");
 						// AddFileToHistory deletes the file from the outbox once it is recorded,
 						// so a sent file is never sent again on the next call.
@@ -206,14 +208,16 @@ namespace CompactFrameworkTransportManager
 				}
 				catch
 				{
+					// A file already sent is not sent again; the retry is for a file still held
+					// open by another process, and repeats the size check.
+					if (!sent)
 					try
 					{
-						// This retry sends the file without repeating the size check, so a file
-						// that failed the first exclusive open can be uploaded even when it is
-						// over the limit.
 						System.Threading.Thread.Sleep( 1000 );
 						is1 = finfo[i].Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 						is1.Close();
+						if(finfo[i].Length > 20000000)
+							throw new IOException("Exceeds Size Limit");
 						UploadFile(name, finfo[i].FullName);
 						Log.MessageLine("Sending File: "+finfo[i].FullName+" complete");
 						AddFileToHistory(finfo[i],true);
@@ -275,8 +279,7 @@ namespace CompactFrameworkTransportManager
 					fs.Close();
 			}
 			
-			// AddFileToHistory deletes the file again, so a file that could not be deleted here
-			// makes that second delete throw to the caller.
+			// AddFileToHistory tries the delete again and logs it if it fails.
 			AddFileToHistory(aFileName,false);
             
 			
@@ -333,7 +336,14 @@ namespace CompactFrameworkTransportManager
 				TransferHistoryXML.SaveTxRcvHistoryFile();
             
 				//delete the file from the OUTBOX
-				File.Delete(aFileName.FullName);
+				try
+				{
+					File.Delete(aFileName.FullName);
+				}
+				catch(Exception error)
+				{
+					Log.LogException("AddFileToHistory()",error);
+				}
 
 				Log.MessageLine("STATUS: Exit AddFileToHistory()");
 

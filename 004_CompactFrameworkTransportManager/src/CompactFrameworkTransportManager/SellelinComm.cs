@@ -115,6 +115,7 @@ namespace CompactFrameworkTransportManager
       catch (Exception ex)
       {
         LoggingFacilities.Log.LogException("GetDirectory()", ex);
+        throw;
       }
       finally
       {
@@ -184,21 +185,22 @@ namespace CompactFrameworkTransportManager
           uploadStream.Write(buffer, 0, bytesRead);
           toReadBytes -= bytesRead;
         }
-      }
-      catch (Exception ex)
-      {
-        LoggingFacilities.Log.MessageLine("Error sending file: " + aFileName);
-        LoggingFacilities.Log.LogException("PutFile()", ex);
-        POSTStream.Close();
-      }
-      finally
-      {
         uploadStream.Close();
         webResponse = loHttp.GetResponse();
         responseStream = webResponse.GetResponseStream();
         
         LoggingFacilities.Log.MessageLine("STATUS: File Uploaded.");
-        
+      }
+      catch (Exception ex)
+      {
+        LoggingFacilities.Log.MessageLine("Error sending file: " + aFileName);
+        LoggingFacilities.Log.LogException("PutFile()", ex);
+        throw;
+      }
+      finally
+      {
+        if (uploadStream != null)
+          uploadStream.Close();
         if (POSTStream != null)
           POSTStream.Close();
         if (responseStream != null)
@@ -223,6 +225,7 @@ namespace CompactFrameworkTransportManager
       catch (Exception ex)
       {
         LoggingFacilities.Log.LogException("DeleteFile()", ex);
+        throw;
       }
       finally
       {
@@ -274,6 +277,7 @@ namespace CompactFrameworkTransportManager
       catch (Exception e)
       {
         LoggingFacilities.Log.LogException("GetFile()", e);
+        throw;
       }
       finally
       {

@@ -283,7 +283,8 @@ namespace CompactFrameworkTransportManager
             string tag)
         {
             // Collects every text node up to the matching end tag. A nested element with the same
-            // name ends the read early.
+            // name ends the read early. An empty element has no end tag and adds nothing.
+            if (reader.IsEmptyElement) return;
             while (reader.Read())
             {
                 switch (reader.NodeType)

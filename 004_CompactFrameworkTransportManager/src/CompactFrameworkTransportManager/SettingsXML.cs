@@ -51,11 +51,12 @@ namespace CompactFrameworkTransportManager
         {
             lock (this)
             {
+                FileStream fs = null;
                 try
                 {
                     // FileMode.Create truncates an existing file, so a failed serialization leaves
-                    // the settings file empty or partial.
-                    FileStream fs = new FileStream(filePath, FileMode.Create);
+                    // the settings file empty or partial, and the error goes to the caller.
+                    fs = new FileStream(filePath, FileMode.Create);
                     StreamWriter sw = new StreamWriter(fs);
 
                     // Stream out the XML.
@@ -68,6 +69,11 @@ namespace CompactFrameworkTransportManager
                 catch (Exception ex)
                 {
                     System.Console.WriteLine(ex.Message);
+                    throw;
+                }
+                finally
+                {
+                    if (fs != null) fs.Close();
                 }
             }
         }
@@ -85,10 +91,7 @@ namespace CompactFrameworkTransportManager
                 //Read xml settings
                 try
                 {
-                    // OpenOrCreate makes an empty file when none exists, so FileNotFoundException
-                    // is never the result of a missing file; the empty file then fails to
-                    // deserialize and null is returned.
-                    fs = new FileStream(filePath, FileMode.OpenOrCreate);
+                    fs = new FileStream(filePath, FileMode.Open);
                 }
                 catch (FileNotFoundException)
                 {
@@ -109,8 +112,6 @@ namespace CompactFrameworkTransportManager
                 try
                 {
                     settings = (Serializable)this.serializer.Deserialize(fs);
-                    // The stream is closed only on success; after a deserialization error it stays
-                    // open.
                     fs.Close();
                 }
                 catch (Exception e)
@@ -118,6 +119,10 @@ namespace CompactFrameworkTransportManager
                     // Log
                     System.Console.WriteLine(e.Message);
                     LoggingFacilities.Log.MessageLine("SettingsXML::Error : " + e.Message);
+                }
+                finally
+                {
+                    fs.Close();
                 }
 
                 // Return our object packed full of juicy settings.

@@ -244,6 +244,8 @@ namespace CompactFrameworkTransportManager
     {
       string nodeVal = string.Empty;
 
+      // An empty element, written for an empty field, has no end tag.
+      if (reader.IsEmptyElement) return nodeVal;
       while (reader.Read())
       {
         switch (reader.NodeType)

@@ -56,8 +56,9 @@ namespace GalviVia
 
             if (File.Exists(serverFile))
             {
-                // The file is opened but never read or closed, and the method always returns null.
+                // The file is opened and closed but never read, and the method always returns null.
                 StreamReader txtReader = new StreamReader(serverFile);
+                txtReader.Close();
             }
 
             return null;

@@ -7,7 +7,7 @@ namespace LoggingFacilities
     {
         private static LogFile logFile = new LogFile();
         /// <summary>
-        /// Keeps one file per calendar day and deletes the rest, comparing each file only with the
+        /// Keeps the file of the latest day and deletes the rest, comparing each file only with the
         /// last one kept; a missing log directory is created and nothing is deleted.
         /// </summary>
         public static void DeleteLogs(string logDirectory)
@@ -140,7 +140,7 @@ namespace LoggingFacilities
 
         public static void WriteLogHeader()
         {
-            DateTime time = DateTime.Now;
+            DateTime time = DateTime.UtcNow;
             // Format "R" writes a GMT suffix; the milliseconds are put in just before it, giving a
             // value such as "... 12:34:56.789 GMT".
             string timestr = time.ToString("R").Replace(" GMT", "." + time.ToString("fff") + " GMT");
@@ -171,8 +171,8 @@ namespace LoggingFacilities
         {
             EmptyLine();
             MessageLine("******************************************Exception");
-            MessageLine("Function: " + function);
-            MessageLine(ex.Message);
+            MessageLine("Function: {0}", function);
+            MessageLine("{0}", ex.Message);
             MessageLine("************************************** End Exception");
             EmptyLine();
         }
@@ -248,7 +248,7 @@ namespace LoggingFacilities
                 // Determine if there is a DirectorySeperator
                 int indexSep = existingLogFilePath.LastIndexOf((System.IO.Path.DirectorySeparatorChar).ToString());
                 string localLogFileName = existingLogFilePath.Substring(indexSep + 1);
-                string tempLogFilePath = existingLogFilePath.Substring(0, indexSep);
+                string tempLogFilePath = indexSep < 0 ? "." : existingLogFilePath.Substring(0, indexSep);
                 // Strips trailing separators from the folder part and keeps exactly one, so
                 // "\logs\\a.log" and "\logs\a.log" compare the same.
                 while (indexSep == tempLogFilePath.Length - 1)
