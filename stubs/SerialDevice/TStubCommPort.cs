@@ -42,6 +42,8 @@ namespace Stubs
 		public readonly List<byte> Flash = new List<byte>();
 		public bool NakData;
 		public byte LuminaryStatus = 0x40;
+		/// <summary>The address that the Luminary download command gave.</summary>
+		public uint DownloadAddress;
 		private uint FUpperAddress;
 
 		private TCommSettings FSettings = new TCommSettings();
@@ -194,8 +196,10 @@ namespace Stubs
 			}
 			switch (p[2])
 			{
-				case 0x20:
 				case 0x21:
+					DownloadAddress = (uint)(p[3] << 24 | p[4] << 16 | p[5] << 8 | p[6]);
+					goto case 0x20;
+				case 0x20:
 					Receive(new byte[] { ACK });
 					break;
 				case 0x23:

@@ -61,6 +61,32 @@ namespace Tests
 		}
 
 		[Fact]
+		public void FieldsReadTheSameInAnyCultureAndALeapDayKeepsItsDate()
+		{
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				NmeaString nmea = new NmeaString();
+				Assert.True(nmea.Load("  $GPGGA,123519.35,4807.038,N,01131.000,E,1,08,0.9,545.4,M,46.9,M,,") > 0);
+				NmeaGGA gga = new NmeaGGA();
+				Assert.True(gga.Decode(nmea));
+				Assert.Equal(48 + 7.038 / 60, gga.Latitude / SolreVan.Math.D2R, 6);
+				Assert.Equal(545.4, gga.Altitude, 6);
+				Assert.Equal(new TimeSpan(0, 12, 35, 19, 350), gga.Time.TimeOfDay);
+
+				nmea.Load("$GPZDA,201530.00,29,02,2020,00,00");
+				NmeaZDA zda = new NmeaZDA();
+				Assert.True(zda.Decode(nmea));
+				Assert.Equal(new DateTime(2020, 2, 29, 20, 15, 30), zda.dateTime);
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
 		public void DecodeRefusesOtherHeadersShortSentencesAndInvalidStrings()
 		{
 			NmeaString nmea = new NmeaString();

@@ -46,6 +46,28 @@ namespace Tests
 		}
 
 		[Fact]
+		public void LoggerClosesAPausedLogAndSwitchesModeWithItsFileOpen()
+		{
+			TStubCommPort port = new TStubCommPort(1);
+			TComPortLogger logger = new TComPortLogger(port);
+			port.Open();
+			logger.StartLogging(Log("paused.log"));
+			port.SendStringCRLF("before");
+			logger.Pause();
+			logger.StopLogging();
+			Assert.Equal(new[] { "before" }, File.ReadAllLines(Path.Combine(folder, "paused.log")));
+
+			logger.Resume();
+			logger.StartLogging(Log("mode.log"));
+			logger.InsertMessage("text");
+			logger.BinaryMode = true;
+			logger.InsertMessage("bytes");
+			logger.StopLogging();
+			Assert.Equal(new[] { "text" }, File.ReadAllLines(Path.Combine(folder, "mode.log")));
+			Assert.Equal("bytes\r\n", File.ReadAllText(Path.Combine(folder, "mode0.log")));
+		}
+
+		[Fact]
 		public void LoggerTakesAUniqueNameAndDeletesTheOldestLogs()
 		{
 			for (int i = 0; i < 6; i++)
@@ -97,6 +119,11 @@ namespace Tests
 			Assert.True(Pump.Until(() => !manager.AutoBaudSuccess, 20000));
 			Assert.Equal(new[] { 19200, 19200, 19200, 19200, 9600, 9600, 4800, 4800, 38400, 38400,
 				115200, 115200, 2400, 2400, 57600, 57600 }, tried);
+
+			tried.Clear();
+			manager.AutoBaud();
+			Assert.True(Pump.Until(() => tried.Count == 3, 5000));
+			Assert.Equal(new[] { 57600, 57600, 19200 }, tried);
 		}
 
 		[Fact]
@@ -141,6 +168,7 @@ namespace Tests
 		public void ComPortRefusesAPortTheSystemDoesNotList()
 		{
 			Assert.Equal("Invalid port number", Assert.Throws<Exception>(() => new TComPortDotNet2(1, 19200)).Message);
+			Assert.Equal(PortStatus.absent, CommUtils2.IsPortAvailable(1));
 		}
 	}
 }

@@ -88,8 +88,9 @@ namespace Tests
 			Assert.Equal(0x120000u, device.Image.Keys.First());
 			Assert.Contains("hello device\r\n", device.Sent);
 			Assert.Contains("Flashed it", console.ToString());
-			// The extended address record goes out in Base64, the data records as read.
+			// The extended address record and the data records go out in Base64.
 			Assert.Contains(Convert.ToBase64String(new byte[] { 2, 0, 0, 4, 0, 0x12, 0xE8 }) + "\r\n", device.Sent);
+			Assert.DoesNotContain(device.Sent, line => line.StartsWith(":"));
 		}
 
 		[Fact]
@@ -100,6 +101,7 @@ namespace Tests
 			TScriptEngine engine = Run("~CanDownload " + hex + "\r\n");
 			Assert.True(engine.Success);
 			Assert.Equal(data, device.Flash.ToArray());
+			Assert.Equal(0x120000u, device.DownloadAddress);
 			Assert.Equal(0xFFFFFFFF - data.Sum(b => (uint)b), engine.LastLoader.ImageChecksum);
 		}
 
@@ -131,6 +133,11 @@ namespace Tests
 			device.NakData = false;
 			device.LuminaryStatus = 0x44;
 			Assert.False(Run("~CanDownload " + hex + "\r\n").Success);
+			Assert.Contains("CMD_GET_STATUS returned 68", console.ToString());
+
+			device.LuminaryStatus = 0x40;
+			File.WriteAllLines(Path.Combine(folder, "cut.hex"), File.ReadAllLines(Path.Combine(folder, hex)).Take(2));
+			Assert.False(Run("~CanDownload cut.hex\r\n").Success);
 		}
 
 		[Fact]
@@ -230,23 +237,32 @@ namespace Tests
 			Assert.False(Pump.Until(() => finished > 0, 9000));
 			Assert.True(Pump.Until(() => finished > 0, 3000));
 			Assert.True(watchdog.timeout && !watchdog.finished && !watchdog.successful);
+
+			platform.CanTestFinished = platform.CanTestSuccessful = true;
+			watchdog.Run();
+			Assert.True(Pump.Until(() => finished > 1, 2000));
+			Pump.For(600);
+			Assert.Equal(2, finished);
+			Assert.False(watchdog.timeout);
 		}
 
 		[Fact]
 		public void StartingOnThisMachineFindsNoComPort()
 		{
 			string exe = Path.Combine(Path.GetDirectoryName(typeof(TScriptEngine).Assembly.Location), "TortaDex.exe");
-			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" DownloadScript.txt 3 57600");
-			start.UseShellExecute = false;
-			start.RedirectStandardOutput = start.RedirectStandardError = true;
-			Process p = Process.Start(start);
-			p.ErrorDataReceived += delegate { };
-			p.BeginErrorReadLine();
-			string output = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			Assert.Contains("DownloadScript.txt\t3\t57600", output);
-			Assert.Contains("Invalid port number", output);
-			Assert.Equal(255, p.ExitCode);
+			foreach (string args in new[] { "DownloadScript.txt 3 57600", "DownloadScript.txt fast" })
+			{
+				ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
+				start.UseShellExecute = false;
+				start.RedirectStandardOutput = start.RedirectStandardError = true;
+				Process p = Process.Start(start);
+				p.ErrorDataReceived += delegate { };
+				p.BeginErrorReadLine();
+				string output = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				Assert.Contains(args == "DownloadScript.txt fast" ? "Input string was not in a correct format." : "DownloadScript.txt\t3\t57600\nInvalid port number", output);
+				Assert.Equal(255, p.ExitCode);
+			}
 		}
 	}
 }

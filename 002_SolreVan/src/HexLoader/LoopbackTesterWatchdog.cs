@@ -40,6 +40,7 @@ public class LoopbackTesterWatchdog : ILoopbackTesterMachine
 
         public void Run()
         {
+            tickCount = 0;
             OneHzTimer.Enabled = true;
         }
 
@@ -74,8 +75,7 @@ public class LoopbackTesterWatchdog : ILoopbackTesterMachine
         private void updateTesterState()
         {
             if (timeout) { raiseFinished(); }
-            // If timeout and finish land on the same tick, listeners are called twice.
-            if (theHardware.hasCanTestProcessFinished()) { raiseFinished();  }
+            else if (theHardware.hasCanTestProcessFinished()) { raiseFinished();  }
         }
 
 

@@ -34,8 +34,8 @@ namespace SolreVan
     /// <returns>A port status indicating wether the port is absent, unavailable or available</returns>
     public static PortStatus IsPortAvailable(string port)
     {
-      // Removes the first three characters, "COM", so a "\\.\COM" name would not parse here.
-      port = port.Remove(0,3);
+      // Keeps what follows "COM", so "COM3" and "\\.\COM3" both give 3.
+      port = port.Substring(port.LastIndexOf("COM") + 3);
       return IsPortAvailable(Convert.ToInt32(port));
     }
 
@@ -51,10 +51,11 @@ namespace SolreVan
       string[] portNames = SerialPort.GetPortNames();
       foreach (string s in portNames)
       {
-        // Assumes every system port name is COM followed by a number; any other name throws on the
-        // conversion.
+        // A system port name that is not COM followed by a number is skipped.
         string newS = s.Remove(0, 3);
-        int newnum = Convert.ToInt32(newS);
+        int newnum;
+        if (!Int32.TryParse(newS, out newnum))
+          continue;
 
         if (newnum == Port)
         {

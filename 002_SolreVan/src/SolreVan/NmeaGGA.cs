@@ -114,7 +114,7 @@ namespace SolreVan
 			type = "$GPGGA";
             minimumNumberOfFields = 15;
             // Seeds the time so the first decode has a base date for a time-only field.
-            time = DateTime.Now;
+            time = DateTime.UtcNow;
             firstMessage = true;
         }
 

@@ -65,11 +65,9 @@ namespace SolreVan
 			data = nmeaLine.Trim();
 			valid = false;
 
-			// Tests the untrimmed line but indexes it at 0, so leading whitespace fails the '$'
-			// check.
-			if (nmeaLine.Length > 1)
+			if (data.Length > 1)
 			{
-				if (nmeaLine[0] == '$')
+				if (data[0] == '$')
 				{
 					// Splitting on '*' as well makes the checksum hex digits the last field.
 					fields = data.Split(delimiters);
@@ -169,7 +167,7 @@ namespace SolreVan
 			data = GetFieldString(fieldNumber);
 			if (data != "")
 			{
-				returnValue = Convert.ToDouble(GetFieldString(fieldNumber));
+				returnValue = Convert.ToDouble(GetFieldString(fieldNumber), System.Globalization.CultureInfo.InvariantCulture);
 			}
 
 			return(returnValue);
@@ -246,7 +244,7 @@ namespace SolreVan
 				// Latitude is ddmm.mmmm: "4807.038" gives 48 + 7.038/60 = 48.1173 degrees before
 				// conversion to radians.
 				degreesInt = Convert.ToInt32(fieldValue.Substring(0,2));
-				minutes = Convert.ToDouble(fieldValue.Substring(2));
+				minutes = Convert.ToDouble(fieldValue.Substring(2), System.Globalization.CultureInfo.InvariantCulture);
 				returnValue = degreesInt + (minutes / 60.0);
 				directionValue = GetFieldString(fieldNumber + 1);
 				// Any hemisphere letter other than 'N' makes the value negative; an empty
@@ -274,7 +272,7 @@ namespace SolreVan
 				// Longitude uses three degree digits, dddmm.mmmm: "01131.000" gives 11 + 31/60 =
 				// 11.5167 degrees.
 				degreesInt = Convert.ToInt32(fieldValue.Substring(0,3));
-				minutes = Convert.ToDouble(fieldValue.Substring(3));
+				minutes = Convert.ToDouble(fieldValue.Substring(3), System.Globalization.CultureInfo.InvariantCulture);
 				returnValue = degreesInt + (minutes / 60.0);
 				directionValue = GetFieldString(fieldNumber + 1);
 				if (directionValue[0] != 'E')
@@ -302,9 +300,8 @@ namespace SolreVan
 				// ms.
 				if (fieldValue.Length > 7)
 				{
-					double tmp = Convert.ToDouble(fieldValue.Substring(6));
-					// Truncating division can lose one millisecond to floating-point error.
-					millisecond = (int) (tmp / 0.001);
+					decimal tmp = Convert.ToDecimal(fieldValue.Substring(6), System.Globalization.CultureInfo.InvariantCulture);
+					millisecond = (int) (tmp / 0.001m);
 				}
 				// Takes only the date part of defaultTime; an empty field returns defaultTime
 				// unchanged, including its time.

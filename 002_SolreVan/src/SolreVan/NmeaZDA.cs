@@ -77,11 +77,12 @@ namespace SolreVan
 			// Starts from DateTime(0L), which is day 1, month 1, year 1, so day, month and year
 			// are added as count minus one.
 			_dateTime = nmeaString.GetFieldTime(fieldNumber++, new DateTime(0L));
-			// Example: day 15, month 3, year 2020 adds 14 days, 2 months and 2019 years, giving 15
-			// March 2020.
-			_dateTime = _dateTime.AddDays( (double) (nmeaString.GetFieldInterger(fieldNumber++) - 1));
-			_dateTime = _dateTime.AddMonths( nmeaString.GetFieldInterger(fieldNumber++) - 1);
-			_dateTime = _dateTime.AddYears( nmeaString.GetFieldInterger(fieldNumber++) - 1);
+			// Example: day 15, month 3, year 2020 adds 2019 years, 2 months and 14 days, giving 15
+			// March 2020; the year and month go first so that a 29 February is not clamped.
+			_dateTime = _dateTime.AddYears( nmeaString.GetFieldInterger(fieldNumber + 2) - 1);
+			_dateTime = _dateTime.AddMonths( nmeaString.GetFieldInterger(fieldNumber + 1) - 1);
+			_dateTime = _dateTime.AddDays( (double) (nmeaString.GetFieldInterger(fieldNumber) - 1));
+			fieldNumber += 3;
 
 			_localZoneHours = nmeaString.GetFieldInterger(fieldNumber++);
 			_localZoneMinutes = nmeaString.GetFieldInterger(fieldNumber++);

@@ -91,6 +91,9 @@ namespace SolreVan
 			// re-added, so a handler is never attached twice.
 			set
 			{                
+                // An open log is restarted so that it is written and closed with the new mode's writer.
+                bool restart = FLogging;
+                StopLogging();
                 FBinaryMode = value;
 				FCommPort.OnRxLineEvent -= new SolreVan.TOnRxLineDelegate(CommPort_OnRxTxLine);
 				FCommPort.OnRxDataEvent -= new SolreVan.TOnRxDataDelegate(CommPort_OnRxDataEvent);
@@ -102,7 +105,7 @@ namespace SolreVan
 				{
 					FCommPort.OnRxLineEvent += new SolreVan.TOnRxLineDelegate(CommPort_OnRxTxLine);
 				}
-
+				if (restart) StartLogging();
 			}
 		}
 
@@ -181,8 +184,8 @@ namespace SolreVan
 			}
 			get
 			{
-				// Reads false while paused, which makes the start and stop guards below treat a
-				// paused log as not running.
+				// Reads false while paused; the start and stop guards below look at FLogging, so a
+				// paused log still counts as open.
 				return FLogging && !FPaused;
 			}
 		}
@@ -205,7 +208,7 @@ namespace SolreVan
 		private void Internal_StartLogging()
 		{
 			// Already logging: keep the open file instead of creating a second stream.
-			if (Logging) { return; }
+			if (FLogging) { return; }
 
 			CreateUniqueFileName();
 			// CreateNew throws if the name was taken between the check and the open, rather than
@@ -224,7 +227,7 @@ namespace SolreVan
 		private void Internal_StopLogging()
 		{
 			// Nothing open, nothing to close.
-			if (!Logging) { return; }
+			if (!FLogging) { return; }
 
 			if (BinaryMode)
 			{

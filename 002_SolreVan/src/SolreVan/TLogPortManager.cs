@@ -447,6 +447,7 @@ namespace SolreVan
 					// Starts at -1 because the first try uses the current rate and the first fail
 					// bumps the index to 0.
 					FBaudRateIndex = -1;
+					FRetry = 0;
 					FTimer.Enabled = true;
 					SendPSLIQRID();
 					break;

@@ -83,7 +83,7 @@ namespace SolreVan
 		/// </summary>
 		public const double ACRES = SQUARE_METERS * 4046.8564224;
 		public const double HECTARES = SQUARE_METERS * 10000.0;
-		public const double SECTIONS = SQUARE_METERS * 2589998.5;
+		public const double SECTIONS = SQUARE_METERS * 2589988.110336;
 		public const double SQUARE_FEET = SQUARE_METERS * 0.092903;
 		public const double SQUARE_INCHS = SQUARE_METERS * 0.0006452;
 		public const double SQUARE_MILES = SQUARE_METERS *  2589988.110336;

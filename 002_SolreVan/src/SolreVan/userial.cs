@@ -338,14 +338,17 @@ namespace SolreVan
     {
       FCommSettings.port = Port;
       FCommSettings.baudRate = Baud;
+      if (!IsOpen)
+        FSerialPort.PortName = "COM"+Convert.ToString(Port);
       Open();
     }
 
     public void Close()
     {
       // After Close both the timer and the port are gone, so this object cannot be opened again;
-      // the finalizer calls Close too.
-      FReadTimer.Dispose();
+      // the finalizer calls Close too, also when the constructor threw before making the timer.
+      if (FReadTimer != null)
+        FReadTimer.Dispose();
 
       //	Setup and flush the port parameters (deprogram the port)
       if (FSerialPort != null)

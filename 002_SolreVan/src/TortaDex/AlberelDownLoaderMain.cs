@@ -47,25 +47,25 @@ namespace TortaDex
                 if (args.Length > StartingArg)
                     DefaultScriptFile = LocalPath + "\\" + args[StartingArg];
             }
-            if (args.Length > 1 + StartingArg)
-            {
-                baud = Convert.ToInt32(args[1 + StartingArg]);
-            }
-            if (args.Length > 2 + StartingArg)
-            {
-                maxBaud = Convert.ToInt32(args[2 + StartingArg]);
-            }
-            // Silent mode is set only when the fourth option is exactly "silent" in ordinal case.
-            if (args.Length > 3 + StartingArg && string.Compare(args[3 + StartingArg], "silent") == 0)
-            {
-                silentMode = true;
-            }
-
-
-            Console.WriteLine(DefaultScriptFile + "\t" + Convert.ToString(baud) + "\t" + Convert.ToString(maxBaud));
-
             try
             {
+                if (args.Length > 1 + StartingArg)
+                {
+                    baud = Convert.ToInt32(args[1 + StartingArg]);
+                }
+                if (args.Length > 2 + StartingArg)
+                {
+                    maxBaud = Convert.ToInt32(args[2 + StartingArg]);
+                }
+                // Silent mode is set only when the fourth option is exactly "silent" in ordinal case.
+                if (args.Length > 3 + StartingArg && string.Compare(args[3 + StartingArg], "silent") == 0)
+                {
+                    silentMode = true;
+                }
+
+
+                Console.WriteLine(DefaultScriptFile + "\t" + Convert.ToString(baud) + "\t" + Convert.ToString(maxBaud));
+
                 FScriptEngine = new TScriptEngine(DefaultScriptFile, baud, maxBaud);
                 FScriptEngine.OnFinished += new ParamLessDelegate(FScriptEngine_OnFinished);
                 FScriptEngine.DoNextCommand();
@@ -73,7 +73,7 @@ namespace TortaDex
             catch (Exception E)
             {
                 Console.WriteLine(E.Message);
-                // Leaves -1 as the result when setup or the first command throws; 255 remains
+                // Leaves -1 as the result when the arguments, setup or the first command throw; 255 remains
                 // while the script has not finished.
                 FSuccess = -1;
             }

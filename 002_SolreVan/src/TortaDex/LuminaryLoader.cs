@@ -306,8 +306,9 @@ namespace TortaDex
         else
         {
           Done = true;
-          // End of input without an end record still counts as success.
-          ProcessEvent(TLoaderEvent.leDone);        // HEX_Reader gives up
+          // End of input without an end record means the image is incomplete.
+          FLastReport = "No end record";
+          ProcessEvent(TLoaderEvent.leFailure);        // HEX_Reader gives up
         }
       }
     }
@@ -330,6 +331,7 @@ namespace TortaDex
       FTimer.Enabled = false;
       FCommPort.OnRxDataEvent -= new TOnRxDataDelegate (OnRxData_Handler);
       FTimer.Tick -= new EventHandler(FTimer_Elapsed);
+      FAsyncForm.Dispose();
       FHexUtils.WriteImage();
 
       Console.WriteLine("Finished");
@@ -457,7 +459,7 @@ namespace TortaDex
                                                       }
                                                       else
                                                       {
-                                                        Console.WriteLine("CMD_GET_STATUS returned {0}", (int)FDataBuffer[1]);
+                                                        Console.WriteLine("CMD_GET_STATUS returned {0}", (int)FDataBuffer[3]);
                                                         FAsyncForm.BeginInvoke( new TProcessEventDelegate(ProcessEvent), new Object[] {TLoaderEvent.leFailure});
                                                       }
                                                     }
@@ -569,14 +571,14 @@ namespace TortaDex
 
       SendBuf[0] = (byte)11;              // 11 bytes
       SendBuf[2] = (byte)FLastCommand;
-      SendBuf[3] = 0x00;
-      SendBuf[4] = 0x00;
-      SendBuf[5] = 0x00;
-      SendBuf[6] = 0x00;
+      SendBuf[3] = (byte)(FHexUtils.ApplicationBase >> 24);
+      SendBuf[4] = (byte)(FHexUtils.ApplicationBase >> 16);
+      SendBuf[5] = (byte)(FHexUtils.ApplicationBase >> 8);
+      SendBuf[6] = (byte)FHexUtils.ApplicationBase;
       SendBuf[7] = 0x00;
       SendBuf[8] = 0x00;
-      // The download command carries a big-endian address of 0 and a size of 0x00006000, no matter
-      // what ApplicationBase is.
+      // The download command carries the big-endian ApplicationBase address and a size of
+      // 0x00006000.
       SendBuf[9] = 0x60;              // 6000
       SendBuf[10] = 0x00;
 

@@ -116,7 +116,8 @@ namespace TortaDex	//APPLICATION NAMESPACE SEE OTHER LOCATIONS
 			catch(Exception ex)
 			{
 				Console.WriteLine(ex.Message);
-				this.ProcessEvent(TLoaderEvent.leFailure);
+				FLastReport = ex.Message;
+				this.ProcessEvent(TLoaderEvent.leCancel);
 			}
 		}
 
@@ -247,9 +248,9 @@ namespace TortaDex	//APPLICATION NAMESPACE SEE OTHER LOCATIONS
 						{
 							//Yippee! Wide open.
 							FSendState = TSendState.ssFullSpeed;
-							// Data lines go out as read, not recompressed; only the address record
-							// passes through CompressTo64bitEncLine.
-							this.InternalSend(line);
+							// Data lines are compressed like the address record when compression
+							// is allowed.
+							this.InternalSend(CompressTo64bitEncLine(line));
 							// Recurses to fill the window; each call adds one line, so depth stays
 							// within the send limit.
 							if(FLinesSentQueue.Count < FSendNum)
@@ -316,6 +317,7 @@ namespace TortaDex	//APPLICATION NAMESPACE SEE OTHER LOCATIONS
 
 		private void RaiseFinished()
 		{
+			FCommPort.OnRxLineEvent -= new SolreVan.TOnRxLineDelegate(FCommPort_OnRxLineEvent);
 			if(OnFinishedEvent != null)
 			{
 				try
@@ -355,8 +357,10 @@ namespace TortaDex	//APPLICATION NAMESPACE SEE OTHER LOCATIONS
 						FEchoCount = 0;
 						Thread.Sleep(1);
 						// Each acknowledgement retires the oldest line; replies are taken to
-						// arrive in send order.
-						FLinesSentQueue.Dequeue();
+						// arrive in send order. A line acknowledged again after a resend has
+						// already gone.
+						if(FLinesSentQueue.Count > 0)
+							FLinesSentQueue.Dequeue();
 						SendLine();
 						break;
 					case TLoaderEvent.leFailure:
