@@ -269,7 +269,7 @@ int DeviceIoControl(HANDLE h, int code, uint8_t *in, int inSize, uint8_t *out, i
     FILE *f;
     if (h != DSK1) { errno = ERROR_INVALID_HANDLE; return 0; }
     if (code == IOCTL_NAND_GET_UPDATE_ERROR) {
-        if (in && inSize > 0) in[0] = 0;
+        if (out && outSize > 0) out[0] = 0;
         return 1;
     }
     if (!image || !in) { errno = ERROR_INVALID_PARAMETER; return 0; }

@@ -112,31 +112,18 @@ namespace Tests
 			main = new Main(new string[0]);
 			Assert.True(File.Exists(Cruizer + "temp.installer.ran"));
 			Assert.True(main.IsDisposed || !main.Visible);
-			// burnin leaves the ini open as the program ends; here the collector closes it.
-			main = null;
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 		}
 
 		[Fact]
 		public void AnArgumentNamesTheScriptToRun()
 		{
-			string cwd = Environment.CurrentDirectory;
-			Environment.CurrentDirectory = Cruizer;
-			try
-			{
-				Start("cruizer-2.5.installer");
-				Assert.False(Control("installers").Visible);
-				Assert.Equal("cruizer-2.5.installer is installed please press the arrow to run.", Message);
-				Assert.NotNull(Started(Cruizer + "installer.exe"));
-				main.Close();
-				Start("nope.installer");
-				Assert.Equal("\\USB Hard Disk\\CruizerInstall\\nope.installer doesn't exist.", Message);
-			}
-			finally
-			{
-				Environment.CurrentDirectory = cwd;
-			}
+			Start("cruizer-2.5.installer");
+			Assert.False(Control("installers").Visible);
+			Assert.Equal("cruizer-2.5.installer is installed please press the arrow to run.", Message);
+			Assert.NotNull(Started(Cruizer + "installer.exe"));
+			main.Close();
+			Start("nope.installer");
+			Assert.Equal("\\USB Hard Disk\\CruizerInstall\\nope.installer doesn't exist.", Message);
 		}
 
 		[Fact]
@@ -281,8 +268,19 @@ namespace Tests
 			list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(l => l.Contains(" sleep ") && l.StartsWith(sleeper.Id.ToString("X").PadLeft(12)));
 			WhileModal(f => { f.DialogResult = DialogResult.Yes; }, () => Device.Click(pm, "pictureBox1"));
 			Assert.True(sleeper.WaitForExit(3000));
+			Pump.For(1200);
+
+			// One process ends and another starts between two ticks: the count stays the same.
+			Process first = Process.Start("sleep", "60");
+			Assert.True(Pump.Until(() => list.Items.Cast<string>().Any(l => l.StartsWith(first.Id.ToString("X").PadLeft(12))), 3000));
+			first.Kill();
+			first.WaitForExit();
+			Process second = Process.Start("sleep", "60");
+			Assert.True(Pump.Until(() => list.Items.Cast<string>().Any(l => l.StartsWith(second.Id.ToString("X").PadLeft(12))), 3000));
+			second.Kill();
 			Device.Click(pm, "pictureBox2");
 			Assert.True(pm.IsDisposed);
+			Assert.False(((Timer)Device.Field(pm, "timer1")).Enabled);
 		}
 
 		[Fact]
@@ -343,6 +341,7 @@ namespace Tests
 				port.Close();
 				Assert.False(port.IsOpen);
 				Assert.Equal("Port: 2 not available", Assert.Throws<SolreVan.CommPortException>(() => new SolreVan.TComPortDotNet(2, 19200).Open()).Message);
+				Assert.Equal("Port: 12 not available", Assert.Throws<SolreVan.CommPortException>(() => new SolreVan.TComPortDotNet("COM12:", 19200).Open()).Message);
 			}
 			finally
 			{

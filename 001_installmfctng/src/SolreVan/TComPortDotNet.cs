@@ -140,12 +140,12 @@ namespace SolreVan
             )
         {
             int portNum = 1;
-            // Only one digit is read, taken before a trailing colon if there is one, so "COM3:"
-            // and "COM3" both give 3.
-            char portchar = Port[Port.Length - 1];
-            if (portchar.CompareTo(':') == 0)
-                portNum = (int)Char.GetNumericValue(Port[Port.Length - 2]);
-            else portNum = (int)Char.GetNumericValue(portchar);
+            // The digits before a trailing colon, if there is one, are read, so "COM3:", "COM3"
+            // and "COM10:" give 3, 3 and 10.
+            string digits = Port.TrimEnd(':');
+            int first = digits.Length;
+            while (first > 0 && Char.IsDigit(digits[first - 1])) first--;
+            portNum = Convert.ToInt32(digits.Substring(first));
 
             Init(portNum, Baud);
         }
@@ -453,6 +453,11 @@ namespace SolreVan
                     (int)Win32Com.FileAttributes.OPEN_EXISTING,
                     0,  // or FILE_FLAG_OVERLAPPED
                     IntPtr.Zero);
+                if (FHandle == (IntPtr)(-1))
+                {
+                    FHandle = IntPtr.Zero;
+                    throw new CommPortException("Port: " + FCommSettings.port + " not available");
+                }
                 // Settings are applied before the purge, which drops anything already queued in
                 // both directions so the first read starts empty.
                 SetupCommState();
@@ -466,11 +471,15 @@ namespace SolreVan
             if (IsOpen)
             {
 
-                // Background, so it never keeps the process alive on its own.
-                FReadThread = new System.Threading.Thread(new System.Threading.ThreadStart(ReadThreadProc));
-                FReadThread.Priority = ThreadPriority.AboveNormal;
-                FReadThread.IsBackground = true;
-                FReadThread.Start();
+                // Background, so it never keeps the process alive on its own. A port opened again
+                // keeps its running read thread.
+                if (FReadThread == null || !FReadThread.IsAlive)
+                {
+                    FReadThread = new System.Threading.Thread(new System.Threading.ThreadStart(ReadThreadProc));
+                    FReadThread.Priority = ThreadPriority.AboveNormal;
+                    FReadThread.IsBackground = true;
+                    FReadThread.Start();
+                }
                 FReadThreadPaused = false;
             }
 

@@ -35,7 +35,7 @@ namespace installmfctng
             /// </summary>
             public const byte CAN_FF_STANDARD	= 64;  // Select Standard Frame Format (Source only addressing - 11-Bit)
 
-            public const int MAX_STANDARD_FRAME_MESSAGE_ID = 0x000001FF;
+            public const int MAX_STANDARD_FRAME_MESSAGE_ID = 0x000007FF;
             /// <summary>
             /// 0x1FFFFFFF is the largest 29-bit value, the extended-frame identifier width.
             /// </summary>

@@ -47,9 +47,8 @@ namespace installmfctng
                 this.run_installer_button.Visible = false;
 
                 
-                // The argument is checked as given, while runInstaller prefixes it with the
-                // installer folder.
-                if(File.Exists(args[0]))
+                // The argument names a script in the installer folder, where runInstaller reads it.
+                if(File.Exists(instwkdir + args[0]))
                 {
                     runInstaller(args[0]);
                 }
@@ -79,8 +78,7 @@ namespace installmfctng
                         shell_label.Text = "Exit to Shell";
                     }
                     if (substr[0] == "image") {
-                        // The value after "=" is read here, so an "image" line needs one.
-                        if ((substr[1] == "hdformat") && (File.Exists(image_ini))) {
+                        if ((substr.Length > 1) && (substr[1] == "hdformat") && (File.Exists(image_ini))) {
                             StreamReader sr_image_ini = new StreamReader(image_ini);
                             
                             string line_i;
@@ -235,6 +233,7 @@ namespace installmfctng
                 if(!line.EndsWith("\"-1\""))
                     sw.WriteLine(line);
             }
+            sr.Close();
             sw.Close();
 
             Process proc = Process.Start(installer_exe, temp_script);
@@ -354,16 +353,17 @@ namespace installmfctng
 
             // Start process here and wait until finished
             main_message_label.Text = "--------- System Format In Progress ---------- \n";
-            if (RunFormatTool()) {
+            bool formatted = RunFormatTool();
+            if (formatted) {
                 main_message_label.Text = "--------- Step 2 of 3 Complete ---------- \n --------- Restart to Continue ---------- \n";
             } else {
                 main_message_label.Text = "--------- Reformat Error ---------- \n --------- Contact Fabrikam Support ---------- \n";
             }
             this.Refresh();
 
-            // The next state is written only when image.ini already exists. The file is deleted
-            // and rewritten, so the state line is the only content.
-            if (File.Exists(image_ini)) {
+            // The next state is written only when the format succeeded and image.ini already
+            // exists. The file is deleted and rewritten, so the state line is the only content.
+            if (formatted && File.Exists(image_ini)) {
                     FileInfo copied_file = new FileInfo(image_ini);
                     copied_file.Delete();
                     StreamWriter sw = new StreamWriter(image_ini);
@@ -412,6 +412,7 @@ namespace installmfctng
                     StreamWriter sw = new StreamWriter("\\USB Hard Disk\\test.txt");
                     sw.WriteLine("Fail");
                     sw.Close();
+                    return false;
                 }
 
             } catch(Exception) {
@@ -424,6 +425,7 @@ namespace installmfctng
         {
             ProcessManager prMan = new ProcessManager();
             prMan.ShowDialog();
+            prMan.Dispose();
         }
 
         private bool moveMiniz(string topDirSrc, string topDirDest, int topDirLength) {

@@ -122,7 +122,7 @@ namespace installmfctng
                 0,
                 IntPtr.Zero);
 
-            if (hDisk == IntPtr.Zero)
+            if (hDisk == IntPtr.Zero || hDisk == (IntPtr)(-1))
             {
                 return false;
             }
@@ -132,7 +132,7 @@ namespace installmfctng
 
             // Read the driver's error flags before any write; a failed query aborts with nothing
             // written.
-            if (!Gumstix.SafeNativeMethods.DeviceIoControl(hDisk, IOCTL_NAND_GET_UPDATE_ERROR, ibuf, 4, null, 0, ref br, 0))
+            if (!Gumstix.SafeNativeMethods.DeviceIoControl(hDisk, IOCTL_NAND_GET_UPDATE_ERROR, null, 0, ibuf, 4, ref br, 0))
             {
                 SolreVan.Win32Com.CloseHandle(hDisk);
                 return false;

@@ -350,7 +350,7 @@ namespace installmfctng
                 run_inifile_button.Visible = false;
                 run_installer_button.Visible = false;
 
-                if (File.Exists(args[0]))
+                if (File.Exists(instwkdir + args[0]) || File.Exists(instwkdir2 + args[0]))
                 {
                     runInstaller(args[0]);
                 }
@@ -424,6 +424,7 @@ namespace installmfctng
                             if (File.Exists(instwkdir + param[1]))
                             {
                                 runInstaller(param[1]);
+                                iniF.Close();
                                 Close();
                                 Application.Exit();
                                 return;
@@ -547,7 +548,7 @@ namespace installmfctng
                 }
                 else
                 {
-                    cruizerVersion = "Cruizer version not found ?";
+                    cruizerVersion += "Cruizer version not found ?";
                 }
 
             }
@@ -601,6 +602,7 @@ namespace installmfctng
                 if (line.EndsWith("\"-1\"") == false)
                     tempFile.WriteLine(line);
             }
+            txtFile.Close();
             tempFile.Close();
 
             Process p = Process.Start(exePath, destination);
@@ -763,6 +765,7 @@ namespace installmfctng
         {
             ProcessManager pm = new ProcessManager();
             pm.ShowDialog();
+            pm.Dispose();
         }
 
         private bool moveMiniz(String topDirSrc, String topDirDest, int topDirLength)

@@ -33,6 +33,8 @@ namespace installmfctng
             {
                 components.Dispose();
             }
+            if (disposing)
+                timer1.Dispose();
             base.Dispose(disposing);
         }
 
@@ -152,8 +154,8 @@ namespace installmfctng
         }
 
          /// <summary>
-         /// The list and processList are replaced only when the process count changes, so new CPU
-         /// or thread figures stay hidden until then, and DeleteSelected searches what is shown.
+         /// The list and processList are replaced only when the set of process IDs changes, so new
+         /// CPU or thread figures stay hidden until then, and DeleteSelected searches what is shown.
          /// </summary>
          private void LoadProcesses(object sender, EventArgs e)
         {
@@ -162,7 +164,7 @@ namespace installmfctng
             ProcessEnumerator.Enumerate(ref nextList);
 
             //did anything happen?
-            if (nextList.Count != processList.Count)
+            if (nextList.Count != processList.Count || !nextList.TrueForAll(n => processList.Exists(p => p.ID == n.ID)))
             {
                List<string> listbuff = new List<string>();
                processList = nextList;
