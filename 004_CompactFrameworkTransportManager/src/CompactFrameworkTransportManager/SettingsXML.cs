@@ -62,9 +62,6 @@ namespace CompactFrameworkTransportManager
                     // Stream out the XML.
                     this.serializer.Serialize(sw, value);
                     sw.Flush();
-
-                    // Clean up.
-                    fs.Close();
                 }
                 catch (Exception ex)
                 {
@@ -112,7 +109,6 @@ namespace CompactFrameworkTransportManager
                 try
                 {
                     settings = (Serializable)this.serializer.Deserialize(fs);
-                    fs.Close();
                 }
                 catch (Exception e)
                 {
