@@ -30,15 +30,15 @@ namespace SolreVan
             public delegate void TOnRxExceptionDelegate (object sender,  System.Exception e);
         #endregion
     /// <summary>
-    /// Common interface for high level Raven communications
-    /// </summary>
-    /// <summary>
     /// A port's settings; callers cast it to the concrete settings class of the port.
     /// </summary>
     public interface ICommSettings
     {
     }
 
+    /// <summary>
+    /// Common interface for high level Raven communications
+    /// </summary>
     public interface ICommPort
     {
             #region Delegates and Events

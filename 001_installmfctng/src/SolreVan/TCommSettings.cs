@@ -11,7 +11,7 @@ namespace SolreVan
 
         public static  int DefaultPort
         {
-            get { return (int)1; }
+            get { return 1; }
         }
 
 

@@ -302,7 +302,7 @@ namespace installmfctng
         private void run_inieditor_Click(object sender, EventArgs e)
         {
             if(File.Exists(iniEditor_exe)) {
-                Process proc = Process.Start(iniEditor_exe, "");
+                Process.Start(iniEditor_exe, "");
             } else {
                 this.main_message_label.Text = "IniFile editor missing.";
             }
@@ -320,7 +320,7 @@ namespace installmfctng
             }
         }
 
-        private void run_zip_button_Click(object sendr, EventArgs e)
+        private void run_zip_button_Click(object sender, EventArgs e)
         {
 
             main_message_label.Visible = true;
@@ -398,8 +398,7 @@ namespace installmfctng
         private bool RunFormatTool()
         {
             try {
-                Process proc = new Process();
-                proc = Process.Start("\\usb hard disk\\FormatHD.exe", "");
+                Process proc = Process.Start("\\usb hard disk\\FormatHD.exe", "");
                 // The call blocks until the format tool exits, so the state file is only rewritten
                 // afterwards.
                 proc.WaitForExit();

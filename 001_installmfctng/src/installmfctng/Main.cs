@@ -627,10 +627,9 @@ namespace installmfctng
             if (File.Exists(miniz_exe))
             {
                 Process.Start(miniz_exe, "");
-                foreach (object c in Controls)
+                foreach (Control c in Controls)
                 {
-                    Control c1 = c as Control;
-                    c1.Visible = false;
+                    c.Visible = false;
                 }
 
                 main_message_label.Text = "Loading Cruizer\n\rPlease Wait";
@@ -642,10 +641,9 @@ namespace installmfctng
             else if (File.Exists(galronia_exe))
             {
                 Process.Start(galronia_exe, "");
-                foreach (object c in Controls)
+                foreach (Control c in Controls)
                 {
-                    Control c1 = c as Control;
-                    c1.Visible = false;
+                    c.Visible = false;
                 }
                 main_message_label.Text = "Loading Cruizer\n\rPlease Wait";
                 main_message_label.Visible = true;
@@ -750,7 +748,7 @@ namespace installmfctng
             }
         }
 
-        private void run_zip_button_Click(object sendr, EventArgs e)
+        private void run_zip_button_Click(object sender, EventArgs e)
         {
             main_message_label.Visible = true;
             main_message_label.Text = "Please Wait ...";
@@ -844,7 +842,7 @@ namespace installmfctng
                     string[] value = line.Split('=');
                     if(value.Length > 1 && value[0].StartsWith("general.screencapture"))
                     {
-                        sCapEnabled = (value[1] == "1") ? true : false;
+                        sCapEnabled = value[1] == "1";
                     }
                 }
                 sr.Close();
