@@ -96,8 +96,8 @@ namespace SolreVan
 			double temp7b;
 			// Square of the ellipsoid's first eccentricity; together with the 6378137 m equatorial
 			// radius this builds metres-per-radian factors at the reference latitude.
-			double esquared = (double)0.0066943799901413165;
-			double onemesquared = (double)(1.0 - esquared);
+			double esquared = Units.SQUARE_OF_ECCENTRICITY;
+			double onemesquared = 1.0 - esquared;
 
 			// must calculate world equatorial and polar radius
 			temp1 = System.Math.Cos(latitude);
@@ -106,13 +106,13 @@ namespace SolreVan
 			temp4 = 1.0f - esquared * temp3;
 			temp5 = System.Math.Sqrt(temp4);
 			temp6 = esquared / temp4;
-			temp7 = (double)(temp6 * temp2 - 1);
+			temp7 = temp6 * temp2 - 1;
 			temp7b = onemesquared * (temp6 * temp3 + 1);
-			temp7 = (double)System.Math.Sqrt(temp7b * temp7b * temp2 + temp7 * temp7 * temp3);
-			latitudeFactor = temp7 * 6378137.0f / temp5;
+			temp7 = System.Math.Sqrt(temp7b * temp7b * temp2 + temp7 * temp7 * temp3);
+			latitudeFactor = temp7 * Units.EQUATORIAL_RADIUS / temp5;
 			// Longitude scale shrinks with cos(latitude), so near the poles longitudeFactor
 			// approaches 0 and GetLongitude divides by it.
-			longitudeFactor = temp1 * 6378137.0f / temp5;
+			longitudeFactor = temp1 * Units.EQUATORIAL_RADIUS / temp5;
 			refLatitude = latitude;
 			refLongitude = longitude;
 			referenceSet = true;
@@ -302,7 +302,7 @@ namespace SolreVan
 			{
 				if (bearingValid==false)
 					GetReturnBearing();
-				offsetAngle = System.Convert.ToDouble(AngleAdjustPlusMinusPi(offsetDirection - bearing));
+				offsetAngle = AngleAdjustPlusMinusPi(offsetDirection - bearing);
 				forwardFlag = true; // initialize to true in case finalAngle is +-90
 				// Folds the angle into -90..+90 degrees; forwardFlag records whether folding
 				// happened.

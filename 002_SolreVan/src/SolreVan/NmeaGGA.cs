@@ -137,7 +137,7 @@ namespace SolreVan
             mode = (GGAMode) nmeaString.GetFieldInterger(fieldNumber++);
             numberOfSatellites = nmeaString.GetFieldInterger(fieldNumber++);
             // Narrowed to float, so HDOP keeps only single precision.
-            hDop = (float) nmeaString.GetFieldSingle(fieldNumber++);
+            hDop = nmeaString.GetFieldSingle(fieldNumber++);
             altitude = nmeaString.GetFieldDouble(fieldNumber++);
             // Skips the altitude unit field, which Encode writes as M.
             fieldNumber++;
@@ -213,8 +213,8 @@ namespace SolreVan
             string s = "GGA Message Dump\r\n";
             s += string.Format(" Time:  {0}\r\n", time.ToString("HH:mm:ss.ff"));
             // Converts radians to degrees; that constant is pi/180.
-            s += string.Format(" Lat:   {0}\r\n", latitude / 0.017453292519943295);
-            s += string.Format(" Lon:   {0}\r\n", longitude / 0.017453292519943295);
+            s += string.Format(" Lat:   {0}\r\n", latitude / Math.D2R);
+            s += string.Format(" Lon:   {0}\r\n", longitude / Math.D2R);
 			s += string.Format(" Alt:   {0}\r\n", altitude);
             s += string.Format(" Mode:  {0}\r\n", mode);
             s += string.Format(" Sats:  {0}\r\n", numberOfSatellites);

@@ -99,7 +99,7 @@ namespace SolreVan
 			}
 			else
 			{
-				errorMessage += string.Format("NMEA Object is not valid");
+				errorMessage += "NMEA Object is not valid";
 			}
 
 			// Every failure path runs through here, so throwing mode still builds the full error

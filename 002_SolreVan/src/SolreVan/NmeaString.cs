@@ -378,7 +378,7 @@ namespace SolreVan
 		public static string LatitudeString( double latitude)
 		{
 			string direction = "N";
-			System.Text.StringBuilder timeOfDay = new System.Text.StringBuilder();
+			System.Text.StringBuilder degreesMinutes = new System.Text.StringBuilder();
 			if (latitude < 0.0)
 			{
 				direction = "S";
@@ -390,17 +390,17 @@ namespace SolreVan
 			double degrees = latitude / Math.D2R;
 			// Two-digit degrees followed by minutes with no separator, e.g. 48.5 degrees gives
 			// "4830.000000,N".
-			timeOfDay.AppendFormat(InvComp,"{0:0#}",(int)degrees);
+			degreesMinutes.AppendFormat(InvComp,"{0:0#}",(int)degrees);
 			double minutes = (degrees - (int)degrees) * 60;
-			timeOfDay.AppendFormat(InvComp,"{0:0#.000000}",minutes);
+			degreesMinutes.AppendFormat(InvComp,"{0:0#.000000}",minutes);
 
-			return(string.Format("{0},{1}",timeOfDay.ToString(),direction));
+			return(string.Format("{0},{1}",degreesMinutes.ToString(),direction));
 		}
 
 		public static string LongitudeString( double longitude)
 		{
 			string direction = "E";
-			System.Text.StringBuilder timeOfDay = new System.Text.StringBuilder();
+			System.Text.StringBuilder degreesMinutes = new System.Text.StringBuilder();
 			if (longitude < 0.0)
 			{
 				direction = "W";
@@ -412,11 +412,11 @@ namespace SolreVan
 			double degrees = longitude / Math.D2R;
 			// Longitude pads degrees to three digits to match the dddmm layout GetFieldLongitude
 			// expects.
-			timeOfDay.AppendFormat(InvComp,"{0:00#}",(int)degrees);
+			degreesMinutes.AppendFormat(InvComp,"{0:00#}",(int)degrees);
 			double minutes = (degrees - (int)degrees) * 60;
-			timeOfDay.AppendFormat(InvComp,"{0:0#.000000}",minutes);
+			degreesMinutes.AppendFormat(InvComp,"{0:0#.000000}",minutes);
 
-			return(string.Format("{0},{1}",timeOfDay.ToString(),direction));
+			return(string.Format("{0},{1}",degreesMinutes.ToString(),direction));
 		}
 		#endregion
 	}

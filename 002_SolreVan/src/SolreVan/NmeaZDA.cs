@@ -81,7 +81,7 @@ namespace SolreVan
 			// March 2020; the year and month go first so that a 29 February is not clamped.
 			_dateTime = _dateTime.AddYears( nmeaString.GetFieldInterger(fieldNumber + 2) - 1);
 			_dateTime = _dateTime.AddMonths( nmeaString.GetFieldInterger(fieldNumber + 1) - 1);
-			_dateTime = _dateTime.AddDays( (double) (nmeaString.GetFieldInterger(fieldNumber) - 1));
+			_dateTime = _dateTime.AddDays(nmeaString.GetFieldInterger(fieldNumber) - 1);
 			fieldNumber += 3;
 
 			_localZoneHours = nmeaString.GetFieldInterger(fieldNumber++);

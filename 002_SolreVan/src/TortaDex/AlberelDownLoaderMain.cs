@@ -37,7 +37,7 @@ namespace TortaDex
             LocalPath = LocalPath.Substring(0, (LocalPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)));
             string DefaultScriptFile = LocalPath + "\\DownloadScript.txt";
             // set up defaults
-            int baud = 3;
+            int port = 3;
             int maxBaud = 115200;
             FConsoleArgs = args;
             if (args.Length > 0)
@@ -51,7 +51,7 @@ namespace TortaDex
             {
                 if (args.Length > 1 + StartingArg)
                 {
-                    baud = Convert.ToInt32(args[1 + StartingArg]);
+                    port = Convert.ToInt32(args[1 + StartingArg]);
                 }
                 if (args.Length > 2 + StartingArg)
                 {
@@ -64,9 +64,9 @@ namespace TortaDex
                 }
 
 
-                Console.WriteLine(DefaultScriptFile + "\t" + Convert.ToString(baud) + "\t" + Convert.ToString(maxBaud));
+                Console.WriteLine(DefaultScriptFile + "\t" + Convert.ToString(port) + "\t" + Convert.ToString(maxBaud));
 
-                FScriptEngine = new TScriptEngine(DefaultScriptFile, baud, maxBaud);
+                FScriptEngine = new TScriptEngine(DefaultScriptFile, port, maxBaud);
                 FScriptEngine.OnFinished += new ParamLessDelegate(FScriptEngine_OnFinished);
                 FScriptEngine.DoNextCommand();
             }

@@ -169,7 +169,7 @@ namespace TortaDex
 
     public float PercentDone
     {
-      get {return (float)FInputStream.Position / (float) FInputStream.Length;}
+      get {return (float)FInputStream.Position / FInputStream.Length;}
     }
 
     public int ErrorLimit
@@ -231,7 +231,7 @@ namespace TortaDex
         FLastCommand = TLuminaryBLConsts.cmd_Send_Data;
         // Packet layout: length, checksum, command, then exactly 8 data bytes; a record longer
         // than 8 bytes is split over several calls passing "".
-        SendBuf[0] = (byte)11;              // 11 bytes
+        SendBuf[0] = 11;              // 11 bytes
         SendBuf[2] = (byte)FLastCommand;
         numBytes = FParsedString[0];
         for (i=3; i < 11; i++)
@@ -459,7 +459,7 @@ namespace TortaDex
                                                       }
                                                       else
                                                       {
-                                                        Console.WriteLine("CMD_GET_STATUS returned {0}", (int)FDataBuffer[3]);
+                                                        Console.WriteLine("CMD_GET_STATUS returned {0}", FDataBuffer[3]);
                                                         FAsyncForm.BeginInvoke( new TProcessEventDelegate(ProcessEvent), new Object[] {TLoaderEvent.leFailure});
                                                       }
                                                     }
@@ -569,7 +569,7 @@ namespace TortaDex
       FLastCommand = TLuminaryBLConsts.cmd_Download;
       Byte[] SendBuf = new Byte[11];
 
-      SendBuf[0] = (byte)11;              // 11 bytes
+      SendBuf[0] = 11;              // 11 bytes
       SendBuf[2] = (byte)FLastCommand;
       SendBuf[3] = (byte)(FHexUtils.ApplicationBase >> 24);
       SendBuf[4] = (byte)(FHexUtils.ApplicationBase >> 16);
