@@ -30,12 +30,11 @@ namespace CompactFrameworkPackageManager
 		private int platform = GalviVia.GlobalInfo.GetPlatformID();
 		private string fieldComputer = "";
 
-		//8791.5.4 Define Enum zip options
+		// Define Enum zip options
 		public enum ZipResponse {SUCCESS, FAILED}
 
 		public enum PackageType {NONE, ERROR, VRA, AGX}
 
-		//8791.5.4
 		// class for tracking jobtype
 		public class packagejob
 		{
@@ -68,12 +67,11 @@ namespace CompactFrameworkPackageManager
 			if( !System.IO.Directory.Exists( GalviVia.GlobalInfo.TEMP_FOLDER ) )
 				System.IO.Directory.CreateDirectory( GalviVia.GlobalInfo.TEMP_FOLDER );
 
-			//9607.11.9 Increase logging capablities
-				string folderPath = LoggingFacilities.ProgramInfo.GetInstance().Name + " logs";
-				// Old logs in this program's log folder are deleted on each start, so each run
-				// keeps only its own log.
-				LoggingFacilities.Log.DeleteLogs( LoggingFacilities.Log.LogFilePath + folderPath ); //9607.14.1
-				LoggingFacilities.Log.setLogFilePath( LoggingFacilities.Log.LogFilePath + folderPath, true ); //9607.14.1
+			string folderPath = LoggingFacilities.ProgramInfo.GetInstance().Name + " logs";
+			// Old logs in this program's log folder are deleted on each start, so each run
+			// keeps only its own log.
+			LoggingFacilities.Log.DeleteLogs( LoggingFacilities.Log.LogFilePath + folderPath );
+			LoggingFacilities.Log.setLogFilePath( LoggingFacilities.Log.LogFilePath + folderPath, true );
 			LoggingFacilities.Log.createUniqueLogFileName();
 			LoggingFacilities.Log.WriteLogHeader();	
 			LoggingFacilities.Log.MessageLine( "    Platform:{0}", fieldComputer );	
@@ -98,10 +96,10 @@ namespace CompactFrameworkPackageManager
 
 			// Only the incoming queue is opened for reading. It has a 1024-byte message limit and
 			// holds at most 10 messages. The two outgoing queues are opened for writing.
-			_incomingMessageQueue   = new System.MessagingCE.P2PMessageQueue(true, "TmFcToPmQueue", 1024, 10, out newOrExisting );
+			_incomingMessageQueue   = new System.MessagingCE.P2PMessageQueue(true, GalviVia.GlobalInfo.PM_READQUE_NAME, GalviVia.GlobalInfo.MAX_QUE_BUFFER_SIZE, GalviVia.GlobalInfo.MAX_QUE_MSGS, out newOrExisting );
 			_incomingMessageQueue.DataOnQueueChanged += new EventHandler(IncomingMessageQueue_DataOnQueueChanged);
-			_pmToTransportManagerQue= new System.MessagingCE.P2PMessageQueue(false, "PmFcToTmQueue", 1024, 10, out newOrExisting );
-			_pmToFieldComputerQue   = new System.MessagingCE.P2PMessageQueue(false, "TmPmToFcQueue", 1024, 10, out newOrExisting );
+			_pmToTransportManagerQue= new System.MessagingCE.P2PMessageQueue(false, GalviVia.GlobalInfo.TM_READQUE_NAME, GalviVia.GlobalInfo.MAX_QUE_BUFFER_SIZE, GalviVia.GlobalInfo.MAX_QUE_MSGS, out newOrExisting );
+			_pmToFieldComputerQue   = new System.MessagingCE.P2PMessageQueue(false, GalviVia.GlobalInfo.FC_READQUE_NAME, GalviVia.GlobalInfo.MAX_QUE_BUFFER_SIZE, GalviVia.GlobalInfo.MAX_QUE_MSGS, out newOrExisting );
 
 			WriteLogFile("Queues Created");
 		}
@@ -168,23 +166,23 @@ namespace CompactFrameworkPackageManager
 			incomingMessage.DeSerialize();
 			switch(incomingMessage.MessageNumber)
 			{
-				case 43690:
+				case GalviVia.GlobalInfo.WM_TEST_TM:
 					msg = string.Format("Received Message {0}: {1}", 
 						incomingMessage.MessageNumber, 
 						incomingMessage.Message);
 					LoggingFacilities.Log.MessageLine(msg);
 					break;
-				case 56834:	// RECEIVE_INBOX_TM_PM
+				case GalviVia.GlobalInfo.WM_RECEIVE_INBOX_TM_PM:
 					LoggingFacilities.Log.MessageLine("Windows Message: WM_RECEIVE_INBOX_TM_PM");
 					ProcessInbox();
 					break;
-				case 56836:	// VPN_CONNECTED_TM_PM
+				case GalviVia.GlobalInfo.WM_VPN_CONNECTED_TM_PM:
 					LoggingFacilities.Log.MessageLine("Windows Message: WM_VPN_CONNECTED_TM_PM");
 					break;
-				case 55813:	// WM_VPN_DISCONNECTED_TM_FCA
+				case GalviVia.GlobalInfo.WM_VPN_DISCONNECTED_TM_FCA:
 					LoggingFacilities.Log.MessageLine("Windows Message: WM_VPN_DISCONNECTED_TM_FCA");
 					break;
-				case 44800:	// SHUTDOWN_FCA
+				case GalviVia.GlobalInfo.WM_STATUS_SHUTDOWN_FCA_ALL:
 					LoggingFacilities.Log.MessageLine("Windows Message: WM_STATUS_SHUTDOWN_FCA_ALL");
 					// A shutdown message closes the form, which closes the queues and the log in
 					// Form1_Closing.
@@ -210,7 +208,7 @@ namespace CompactFrameworkPackageManager
 			{
 				selectedQueue = _pmToFieldComputerQue;
 			}
-			else if( String.Compare("TransportManager", receiver) == 0 )
+			else if( String.Compare(GalviVia.GlobalInfo.WP_TRANSPORT_MANAGER, receiver) == 0 )
 			{
 				selectedQueue = _pmToTransportManagerQue;
 			}
@@ -261,7 +259,6 @@ namespace CompactFrameworkPackageManager
 			LoggingFacilities.Log.MessageLine("Exit SendMessage.");
 		}
 	
-		//8791.5.4
 		//Description: Routine to unzip archive	
 		public Form1.ZipResponse run_packagecodec(string sOptions)
 		{
@@ -296,7 +293,6 @@ namespace CompactFrameworkPackageManager
 			}
 		}
         
-		//8791.5.4
 		//Description: Routine to extract the payload
 		public bool UnzipPayload(string sFilename, ref Form1.packagejob retJob)
 		{
@@ -373,7 +369,6 @@ namespace CompactFrameworkPackageManager
 			return retVal;
 		}
 
-		//8791.5.4
 		//Description: Routine used to verify the payload
 		public bool VerifyPayload(Form1.packagejob newJob)
 		{
@@ -422,7 +417,6 @@ namespace CompactFrameworkPackageManager
 			return bRetVal;
 		}
 
-		//8791.5.4
 		//Description: Routine to move payload to designated directory
 		public void MovePayload(Form1.packagejob newJob)
 		{
@@ -441,7 +435,6 @@ namespace CompactFrameworkPackageManager
 			WriteLogFile("Check Point: exit MovePayload" + "\r\n");
 		}
 
-		//8791.5.4
 		//Description: Routine to move rx package
 		public void MoveRXPackage(Form1.packagejob newJob)
 		{
@@ -498,7 +491,7 @@ namespace CompactFrameworkPackageManager
 			foreach(System.IO.FileInfo fileInTempDir in myTempDir.GetFiles())
 			{
 				ext = fileInTempDir.Extension.ToLower();
-				dest = newJob.destdir + "\\" + fileInTempDir.Name; // file name case is kept for recommendations (6600.13.7)
+				dest = newJob.destdir + "\\" + fileInTempDir.Name; // file name case is kept for recommendations
 
 				try
 				{
@@ -529,7 +522,6 @@ namespace CompactFrameworkPackageManager
 			}
 		}
 
-		//8791.5.4
 		//Description: Routine to make sure disk space is enough
 		public bool CheckDiskSpace(Form1.packagejob currentJob)
 		{
@@ -665,7 +657,7 @@ namespace CompactFrameworkPackageManager
 
 		private void cmdSend_Click(object sender, System.EventArgs e)
 		{
-			SendMessage( fieldComputer, 43690, "Test Custom Message");
+			SendMessage( fieldComputer, GalviVia.GlobalInfo.WM_TEST_TM, "Test Custom Message");
 			ProcessInbox();
 		}
 

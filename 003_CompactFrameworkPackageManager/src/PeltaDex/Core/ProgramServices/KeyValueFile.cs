@@ -169,10 +169,9 @@ namespace PeltaDex.Core.ProgramServices
         public virtual string GetString( string keyString, string defaultString) 
         {
             string str = null;
-			string keystr = keyString;
 
-			if(data.ContainsKey(keystr))
-				str = (string)data[keystr];
+			if(data.ContainsKey(keyString))
+				str = (string)data[keyString];
 			
 			if(str == null && defaultString != null)
 			{
@@ -268,19 +267,18 @@ namespace PeltaDex.Core.ProgramServices
 
 		protected virtual bool Set( string keyString, Object valueItem)
 		{
-			// if it is already there replace it
-			string key = keyString;
 			// valueItem must not be null, because ToString on it would throw.
 			string val = valueItem.ToString();
 
-			if(data.ContainsKey(key) )
+			// if it is already there replace it
+			if(data.ContainsKey(keyString) )
 			{
-				data[key] = val;
+				data[keyString] = val;
 			}
 			else
 			{
 				// otherwise add it
-				data.Add(key, val);
+				data.Add(keyString, val);
 			}
 			return true;
 		}
