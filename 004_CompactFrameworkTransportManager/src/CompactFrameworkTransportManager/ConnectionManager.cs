@@ -128,7 +128,7 @@ namespace CompactFrameworkTransportManager
                 // Connect to the "VPN"
                 foreach (byte b in System.Text.Encoding.Unicode.GetBytes(GlobalInfo.VPNNAME))
                 {
-                    Marshal.WriteByte((IntPtr)prdp, (byte)b);
+                    Marshal.WriteByte((IntPtr)prdp, b);
                     prdp++;
                 }
 
@@ -139,7 +139,7 @@ namespace CompactFrameworkTransportManager
                 // Connect using a User Name.
                 foreach (byte b in System.Text.Encoding.Unicode.GetBytes(GlobalInfo.VPNLogin))
                 {
-                    Marshal.WriteByte((IntPtr)prdp, (byte)b);
+                    Marshal.WriteByte((IntPtr)prdp, b);
                     prdp++;
                 }
 
@@ -148,7 +148,7 @@ namespace CompactFrameworkTransportManager
                 // Connect using a Password.
                 foreach (byte b in System.Text.Encoding.Unicode.GetBytes(GlobalInfo.VPNPassword))
                 {
-                    Marshal.WriteByte((IntPtr)prdp, (byte)b);
+                    Marshal.WriteByte((IntPtr)prdp, b);
                     prdp++;
                 }
 

@@ -37,7 +37,7 @@ namespace RegistrationManager
         /// The default server address is taken from the third entry of the site list, so that list
         /// must hold at least three entries when this class is created.
         /// </summary>
-        private string _sBase = CompactFrameworkTransportManager.WirelessDNS.siteList[2].address;
+        private string _sBase = CompactFrameworkTransportManager.WirelessDNS.siteList[(int)CompactFrameworkTransportManager.WirelessDNS.siteIndex.WIRELESS_FILE_TRANSFER].address;
 
         public string   Base { get { return _sBase; } } 
 

@@ -39,7 +39,7 @@ namespace CompactFrameworkTransportManager
 			private System.Windows.Forms.Button btnIsRegistered;
 			private System.Windows.Forms.Timer readQueTimer;
 			private System.Windows.Forms.Timer pollTelteToServerTimer;
-			private System.Windows.Forms.Button button1;
+			private System.Windows.Forms.Button btnClear;
 			private System.Windows.Forms.Button btnVPNFailed;
 			private System.Windows.Forms.Button btnUploadFailed;
 			private System.Windows.Forms.Button btnDownloadFailed;
@@ -100,7 +100,7 @@ namespace CompactFrameworkTransportManager
 				this.btnIsRegistered = new System.Windows.Forms.Button();
 				this.readQueTimer = new System.Windows.Forms.Timer();
 				this.pollTelteToServerTimer = new System.Windows.Forms.Timer();
-				this.button1 = new System.Windows.Forms.Button();
+				this.btnClear = new System.Windows.Forms.Button();
 				this.btnVPNFailed = new System.Windows.Forms.Button();
 				this.btnUploadFailed = new System.Windows.Forms.Button();
 				this.btnDownloadFailed = new System.Windows.Forms.Button();
@@ -259,14 +259,14 @@ namespace CompactFrameworkTransportManager
 				this.pollTelteToServerTimer.Interval = 300000;
 				this.pollTelteToServerTimer.Tick += new System.EventHandler(this.pollTelteToServerTimer_Tick);
 				// 
-				// button1
+				// btnClear
 				// 
-				this.button1.Location = new System.Drawing.Point(457, 272);
-				this.button1.Name = "button1";
-				this.button1.Size = new System.Drawing.Size(67, 47);
-				this.button1.TabIndex = 12;
-				this.button1.Text = "Clear";
-				this.button1.Click += new System.EventHandler(this.button1_Click);
+				this.btnClear.Location = new System.Drawing.Point(457, 272);
+				this.btnClear.Name = "btnClear";
+				this.btnClear.Size = new System.Drawing.Size(67, 47);
+				this.btnClear.TabIndex = 12;
+				this.btnClear.Text = "Clear";
+				this.btnClear.Click += new System.EventHandler(this.btnClear_Click);
 				// 
 				// btnVPNFailed
 				// 
@@ -276,7 +276,7 @@ namespace CompactFrameworkTransportManager
 				this.btnVPNFailed.Size = new System.Drawing.Size(85, 20);
 				this.btnVPNFailed.TabIndex = 14;
 				this.btnVPNFailed.Text = "VPN Failed";
-				this.btnVPNFailed.Click += new System.EventHandler(this.button2_Click);
+				this.btnVPNFailed.Click += new System.EventHandler(this.btnVPNFailed_Click);
 				// 
 				// btnUploadFailed
 				// 
@@ -286,7 +286,7 @@ namespace CompactFrameworkTransportManager
 				this.btnUploadFailed.Size = new System.Drawing.Size(85, 20);
 				this.btnUploadFailed.TabIndex = 15;
 				this.btnUploadFailed.Text = "Upload Failed";
-				this.btnUploadFailed.Click += new System.EventHandler(this.button3_Click);
+				this.btnUploadFailed.Click += new System.EventHandler(this.btnUploadFailed_Click);
 				// 
 				// btnDownloadFailed
 				// 
@@ -296,7 +296,7 @@ namespace CompactFrameworkTransportManager
 				this.btnDownloadFailed.Size = new System.Drawing.Size(87, 20);
 				this.btnDownloadFailed.TabIndex = 16;
 				this.btnDownloadFailed.Text = "Download Failed";
-				this.btnDownloadFailed.Click += new System.EventHandler(this.button4_Click);
+				this.btnDownloadFailed.Click += new System.EventHandler(this.btnDownloadFailed_Click);
 				// 
 				// Form1
 				// 
@@ -308,7 +308,7 @@ namespace CompactFrameworkTransportManager
 				this.Controls.Add(this.btnDownloadFailed);
 				this.Controls.Add(this.btnUploadFailed);
 				this.Controls.Add(this.btnVPNFailed);
-				this.Controls.Add(this.button1);
+				this.Controls.Add(this.btnClear);
 				this.Controls.Add(this.btnIsRegistered);
 				this.Controls.Add(this.btnRegister);
 				this.Controls.Add(this.btnProcessQueueMsg);
@@ -469,9 +469,9 @@ namespace CompactFrameworkTransportManager
 				// Setup Recieve queue
 				_incomingMessageQueue = new P2PMessageQueue(
 					true,     //  Receiver
-					"PmFcToTmQueue",
-					1024,    // max message size
-					10,      // max amount of messages      
+					GlobalInfo.TM_READQUE_NAME,
+					GlobalInfo.MAX_QUE_BUFFER_SIZE,    // max message size
+					GlobalInfo.MAX_QUE_MSGS,      // max amount of messages
 					out createdNew);
   
 				// Attach Event Handler for new message
@@ -481,17 +481,17 @@ namespace CompactFrameworkTransportManager
 				// Set up Sending queue
 				_tmToFieldComputerQue = new P2PMessageQueue(
 					false,    // Not Receiver
-					"TmPmToFcQueue",
-					1024,     // max message size
-					10,       // max messages
+					GlobalInfo.FC_READQUE_NAME,
+					GlobalInfo.MAX_QUE_BUFFER_SIZE,     // max message size
+					GlobalInfo.MAX_QUE_MSGS,       // max messages
 					out createdNew);
 
                 // Set up Sending queue
                 _tmToPackageManagerQue = new P2PMessageQueue(
                     false,    // Not Receiver
-                    "TmFcToPmQueue",
-                    1024,     // max message size
-                    10,       // max messages
+                    GlobalInfo.PM_READQUE_NAME,
+                    GlobalInfo.MAX_QUE_BUFFER_SIZE,     // max message size
+                    GlobalInfo.MAX_QUE_MSGS,       // max messages
                     out createdNew);
 			}
 
@@ -697,7 +697,7 @@ namespace CompactFrameworkTransportManager
 				{
 					msgQueue = _tmToFieldComputerQue;
 				}
-                else if (String.Compare("PackageManager", receiver) == 0)
+                else if (String.Compare(GlobalInfo.WP_PACKAGE_MANAGER, receiver) == 0)
                 {
                     msgQueue = _tmToPackageManagerQue;
                 }
@@ -1114,7 +1114,7 @@ namespace CompactFrameworkTransportManager
 						// The inbox is moved before the package manager and field computer are
 						// told, so they see the files in their final place.
 						this.myMailbox.MoveInbox();
-                        SendMessage("PackageManager", GlobalInfo.WM_RECEIVE_INBOX_TM_PM, "");   
+                        SendMessage(GlobalInfo.WP_PACKAGE_MANAGER, GlobalInfo.WM_RECEIVE_INBOX_TM_PM, "");   
 						SendMessage(fieldComputer, GlobalInfo.WM_RECEIVE_INBOX_TM_FCA, "");
                         Log.MessageLine("Downloading...Done");
 					}
@@ -1187,7 +1187,7 @@ namespace CompactFrameworkTransportManager
 				this.btnVPNFailed.Enabled = false;
 				this.btnUploadFailed.Enabled = false;
 				this.btnDownloadFailed.Enabled = false;	
-				this.button1.Enabled = false;
+				this.btnClear.Enabled = false;
 			}
 
 			public void EnableButtons()
@@ -1207,7 +1207,7 @@ namespace CompactFrameworkTransportManager
 				this.btnVPNFailed.Enabled = true;
 				this.btnUploadFailed.Enabled = true;
 				this.btnDownloadFailed.Enabled = true;	
-				this.button1.Enabled = true;
+				this.btnClear.Enabled = true;
 			}
 
 			private void readQueTimer_Tick(object sender, System.EventArgs e)
@@ -1257,7 +1257,7 @@ namespace CompactFrameworkTransportManager
 
 			public string GetCruizerVersion()
 			{	
-				string var = String.Empty;
+				string version = String.Empty;
 				string lineToSearch = String.Empty;
 				string versionText = String.Empty;
 				string versionNumber = String.Empty;                
@@ -1289,12 +1289,12 @@ namespace CompactFrameworkTransportManager
 							if(startVersion != (-1) )
 							{
 								// Up to 10 characters after "ODO_VER_" (8 characters) are taken.
-								var = lineToSearch.Substring((startVersion + 8), Math.Min(10, lineToSearch.Length - startVersion - 8));
+								version = lineToSearch.Substring((startVersion + 8), Math.Min(10, lineToSearch.Length - startVersion - 8));
 							}				
 							// '=' becomes '.', then every '.' becomes '_', so both end up as
 							// underscores: "1=2.3" gives "1_2_3".
-							var = var.Replace('=','.');
-							var = var.Replace('.','_');
+							version = version.Replace('=','.');
+							version = version.Replace('.','_');
 						}	
 					}
 					catch (System.IO.IOException ex)
@@ -1309,7 +1309,7 @@ namespace CompactFrameworkTransportManager
 				}
                 
 				// Returns an empty string when the file or marker is missing.
-				return var;
+				return version;
 
 			} // end - GetCruizerVersion()
 
@@ -1332,7 +1332,7 @@ namespace CompactFrameworkTransportManager
                 }
             }
 
-			private void button1_Click(object sender, System.EventArgs e)
+			private void btnClear_Click(object sender, System.EventArgs e)
 			{
 				txtDisplay.Text = "";
 			}
@@ -1349,19 +1349,19 @@ namespace CompactFrameworkTransportManager
 			}
 		#endregion
 
-			private void button2_Click(object sender, System.EventArgs e)
+			private void btnVPNFailed_Click(object sender, System.EventArgs e)
 			{
 				Log.MessageLine("Sending Message: WM_VPN_FAIL_TO_CONNECT_TM_FCA");
 				SendMessage(fieldComputer, GlobalInfo.WM_VPN_FAIL_TO_CONNECT_TM_FCA, "");	
 			}
 
-			private void button3_Click(object sender, System.EventArgs e)
+			private void btnUploadFailed_Click(object sender, System.EventArgs e)
 			{
 				Log.MessageLine("Sending Message: WM_UPLOAD_FAILED_TM_FCA");
 				SendMessage(fieldComputer, GlobalInfo.WM_UPLOAD_FAILED_TM_FCA, "");
 			}
 
-			private void button4_Click(object sender, System.EventArgs e)
+			private void btnDownloadFailed_Click(object sender, System.EventArgs e)
 			{
 				Log.MessageLine("Sending Message: WM_DOWNLOAD_FAILED_TM_FCA");
 				SendMessage(fieldComputer, GlobalInfo.WM_DOWNLOAD_FAILED_TM_FCA, "");

@@ -202,7 +202,7 @@ namespace CompactFrameworkTransportManager
                 {
                     if (myFile.FullName.IndexOf("features.ini") != -1)
                     {
-                        File.Copy(myFile.FullName, @"\Storage Card\ePro\File Transfer\Wireless\" + myFile.Name.ToString(), true);
+                        File.Copy(myFile.FullName, @"\Storage Card\ePro\File Transfer\Wireless\" + myFile.Name, true);
                         File.Delete(myFile.FullName);
                     }
                 }
@@ -210,13 +210,13 @@ namespace CompactFrameworkTransportManager
                 {
                     if (myFile.FullName.IndexOf("features.ini") != -1)
                     {
-                        File.Copy(myFile.FullName, @"\hard disk\Wireless\" + myFile.Name.ToString(), true);
+                        File.Copy(myFile.FullName, @"\hard disk\Wireless\" + myFile.Name, true);
                         File.Delete(myFile.FullName);
                     }
                 }
                 else if (platID == (int)GalviVia.GlobalInfo.PLATFORMID.VIPER_PRO)
                 {
-                    File.Copy(myFile.FullName, @"C:\ePro\WorkOrders\rxMaps\" + myFile.Name.ToString(), true);
+                    File.Copy(myFile.FullName, @"C:\ePro\WorkOrders\rxMaps\" + myFile.Name, true);
                     File.Delete(myFile.FullName);
                 }
             }

@@ -189,7 +189,7 @@ namespace CompactFrameworkTransportManager
 
                 	// The limit is in bytes: 20000000 is 20 million bytes, a little over 19 MiB,
                 	// and a file of exactly 20000000 bytes is still sent.
-                	if(finfo[i].Length > 20000000) //20 megabytes
+                	if(finfo[i].Length > GlobalInfo.FILE_SIZE_LIMIT) //20 megabytes
 					{
 						Log.MessageLine("Error: Exceeds Size Limit - " + finfo[i].Name);	
 						DeleteOnFailure(finfo[i],"Exceeds Size Limit");
@@ -216,7 +216,7 @@ namespace CompactFrameworkTransportManager
 						System.Threading.Thread.Sleep( 1000 );
 						is1 = finfo[i].Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 						is1.Close();
-						if(finfo[i].Length > 20000000)
+						if(finfo[i].Length > GlobalInfo.FILE_SIZE_LIMIT)
 							throw new IOException("Exceeds Size Limit");
 						UploadFile(name, finfo[i].FullName);
 						Log.MessageLine("Sending File: "+finfo[i].FullName+" complete");

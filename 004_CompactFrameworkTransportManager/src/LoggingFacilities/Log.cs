@@ -22,8 +22,8 @@ namespace LoggingFacilities
             DirectoryInfo dirinfo = new DirectoryInfo(logDirectory);
             FileInfo[] files = dirinfo.GetFiles();
 
-            FileInfo temp0 = null;
-            FileInfo temp1 = null;
+            FileInfo current = null;
+            FileInfo kept = null;
 
             for (int i = 0; i < files.Length; i++)
             {
@@ -31,49 +31,49 @@ namespace LoggingFacilities
 
                 // The first file is only remembered here, since there is nothing yet to compare it
                 // with.
-                if (temp0 == null)
+                if (current == null)
                 {
                     // first file
-                    temp0 = file;
+                    current = file;
                 }
                 else
                 {
                     // second or more file
-                    if (temp1 == null)
+                    if (kept == null)
                     {
                         // second file in the list
-                        temp1 = temp0;
-                        temp0 = file;
+                        kept = current;
+                        current = file;
                     }
                     else
                     {
                         // third or more file in the list
-                        temp0 = file;
+                        current = file;
                     }
 
                     // Only the date parts are compared, so two files written on the same day count
                     // as equal and the older-listed one is removed.
-                    DateTime t1 = temp1.LastWriteTime;
-                    int result = DateTime.Compare(t1.Date, temp0.LastWriteTime.Date);
+                    DateTime t1 = kept.LastWriteTime;
+                    int result = DateTime.Compare(t1.Date, current.LastWriteTime.Date);
                     // The kept file is newer by date, so the current file goes unless its
                     // attributes are exactly Temporary, System and ReadOnly together.
                     if (result > 0)
                     {
-                        if (temp0.Attributes != (FileAttributes.Temporary | FileAttributes.System | FileAttributes.ReadOnly))
+                        if (current.Attributes != (FileAttributes.Temporary | FileAttributes.System | FileAttributes.ReadOnly))
                         {
-                            File.Delete(temp0.FullName);
+                            File.Delete(current.FullName);
                         }
                     }
                     else
                     {
                         // The attribute test matches only that exact three-flag combination; any
                         // other mix, even with one of the flags, does not protect the file.
-                        if (temp1.Attributes != (FileAttributes.Temporary | FileAttributes.System | FileAttributes.ReadOnly))
+                        if (kept.Attributes != (FileAttributes.Temporary | FileAttributes.System | FileAttributes.ReadOnly))
                         {
-                            File.Delete(temp1.FullName);
+                            File.Delete(kept.FullName);
                             // The current file becomes the one kept only after a delete; if the
                             // previous file was protected, it stays the reference.
-                            temp1 = temp0;
+                            kept = current;
                         }
                     }
                 }
@@ -386,10 +386,10 @@ namespace LoggingFacilities
                 //
                 // Initial Log File Name will be Program Name with underscore and sortable datetime string
                 //
-                string timestr = ProgramInfo.GetInstance().Name + "_" + time.ToString("yyyyMMddHHmmssfff");
-                timestr += ".log";
+                string uniqueName = ProgramInfo.GetInstance().Name + "_" + time.ToString("yyyyMMddHHmmssfff");
+                uniqueName += ".log";
 
-                if (String.Compare(timestr, logFileName) == 0)
+                if (String.Compare(uniqueName, logFileName) == 0)
                 {
                     //
                     // No need to open a new file
@@ -412,11 +412,11 @@ namespace LoggingFacilities
                 {
                     // The current contents move into the new name, so the log started under the
                     // default name keeps its earlier lines.
-                    File.Copy(logFilePath + logFileName, logFilePath + timestr, true);
+                    File.Copy(logFilePath + logFileName, logFilePath + uniqueName, true);
                     File.Delete(logFilePath + logFileName);
                 }
 
-                logFileName = timestr;
+                logFileName = uniqueName;
                 FileStream newfile = 
                     new FileStream(logFilePath + logFileName, FileMode.Append, FileAccess.Write, FileShare.Write);
                 logFile = new StreamWriter(newfile);

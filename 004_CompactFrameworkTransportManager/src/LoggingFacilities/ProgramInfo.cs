@@ -47,11 +47,10 @@ namespace LoggingFacilities
 
 		public string GetBanner()
 		{
-			string prefix = String.Format("{0}  Version {1}  {2:MM/dd/yy}", 
+			return String.Format("{0}  Version {1}  {2:MM/dd/yy}", 
                                             Name, 
                                             GetVersionString(), 
                                             BuildDate);
-			return prefix;
 		}
 
 		/// <summary>
