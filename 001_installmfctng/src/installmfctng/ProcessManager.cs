@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System .Windows .Forms ;
+using System.Windows.Forms;
 
 namespace installmfctng
 {
